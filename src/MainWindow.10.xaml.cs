@@ -739,19 +739,19 @@ namespace CpuTool
 
             AnimatePanelWidth(
                 CoreUsagePanel,
-                activeSidePanel == SidePanelMode.CoreUsage ? 330 : 0);
+                activeSidePanel == SidePanelMode.CorePanel ? 330 : 0);
 
             AnimatePanelWidth(
                 OverclockPanel,
-                activeSidePanel == SidePanelMode.Overclock ? 320 : 0);
+                activeSidePanel == SidePanelMode.OverclockPanel ? 320 : 0);
 
             AnimatePanelWidth(
                 StressTestPanel,
-                activeSidePanel == SidePanelMode.StressTest ? 300 : 0);
+                activeSidePanel == SidePanelMode.StressTestPanel ? 300 : 0);
 
             AnimatePanelWidth(
                 FanControlPanel,
-                activeSidePanel == SidePanelMode.FanControl ? 320 : 0);
+                activeSidePanel == SidePanelMode.FanControlPanel ? 320 : 0);
         }
 
         private void AnimatePanelWidth(

@@ -1,4 +1,3 @@
-using CpuTool.Services;
 using LibreHardwareMonitor.Hardware;
 using Microsoft.Win32;
 using System;
@@ -267,7 +266,7 @@ namespace CpuTool
                 RefreshBoardFanTemperatureSources(ch);
                 ch.TemperatureSourceCombo.SelectionChanged+=(s,e)=>
                 {
-                    if(ch.TemperatureSourceCombo.SelectedItem is BoardTemperatureSourceItem selected)
+                    if(ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource selected)
                         ch.TemperatureSourceKey=selected.Key;
                 };
             }

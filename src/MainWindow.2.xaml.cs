@@ -19,22 +19,9 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using LibreHardwareMonitor.Hardware;
-using Interop;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using Vector = System.Windows.Vector;
-using RouteNode = CpuFanMonitor.Core.RouteNode;
-using RouteLink = CpuFanMonitor.Core.RouteLink;
-using DeviceChain = CpuFanMonitor.Core.DeviceChain;
-using RouteTopology = CpuFanMonitor.Core.RouteTopology;
-using ProcessLoadSample = CpuFanMonitor.Core.ProcessLoadSample;
-using ProcessCpuMetric = CpuFanMonitor.Core.ProcessCpuMetric;
-using MetricDescriptor = CpuFanMonitor.Core.MetricDescriptor;
-using MetricSnapshot = CpuFanMonitor.Core.MetricSnapshot;
-using MetricTrail = CpuFanMonitor.Core.MetricTrail;
-using MetricCatalog = CpuFanMonitor.Core.MetricCatalog;
-using DeviceTelemetryPreset = CpuFanMonitor.Core.DeviceTelemetryPreset;
-using HardwareInventory = CpuFanMonitor.Core.HardwareInventory;
 
 namespace CpuTool
 {

@@ -5,10 +5,8 @@ using System.Management;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
-using CpuTool.Hardware.IntelNative;
 using CpuTool.Hardware.IntelLegacy;
 using global::AmdCpuSensorTest.AmdSensors;
-using CpuTool.Hardware.AmdNative;
 using CpuTool.Hardware.AmdLegacy;
 
 namespace CpuTool;
@@ -183,7 +181,7 @@ public partial class MainWindow : Window
 
         // In each scoring chain the first matching condition wins. An exact "tctl/tdie" scores
         // 100, above a separate "tctl" (98) or "tdie" (96). Score 0 marks a name as no candidate.
-        var packageTemperature = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
+        var packageTemperature = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
             name == "tctl/tdie" ? 100 :
             name == "tctl" ? 98 :
             name == "tdie" ? 96 :
@@ -204,7 +202,7 @@ public partial class MainWindow : Window
         {
             // Reached only when no usable sensor passed IsCpuCoreMaxTempSensor. The fallback
             // searches the same name patterns by score instead.
-            coreMaxTemperature = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
+            coreMaxTemperature = (float?)FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
                 name.Contains("core max") ? 100 :
                 name.Contains("max core") ? 98 :
                 name.Contains("maximum core") ? 98 :
@@ -212,7 +210,7 @@ public partial class MainWindow : Window
                 0);
         }
 
-        var packagePower = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Power, name =>
+        var packagePower = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Power, name =>
             name.Contains("cpu package") ? 100 :
             name.Contains("cpu power") ? 98 :
             name == "package power" ? 96 :
@@ -221,7 +219,7 @@ public partial class MainWindow : Window
             name.Contains("total cpu") ? 90 :
             0);
 
-        var totalLoad = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Load, name =>
+        var totalLoad = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Load, name =>
             name == "cpu total" ? 100 :
             name == "total cpu" ? 98 :
             name.Contains("cpu total") ? 96 :
@@ -247,7 +245,7 @@ public partial class MainWindow : Window
             }
         }
 
-        var coreVoltage = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Voltage, name =>
+        var coreVoltage = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Voltage, name =>
             name == "cpu core" ? 100 :
             name == "cpu vcore" ? 98 :
             name == "vcore" ? 96 :
@@ -265,7 +263,7 @@ public partial class MainWindow : Window
             .Select(sensor => sensor.Value)
             .Max();
 
-        var busClock = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
+        var busClock = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
             name.Contains("bus speed") ? 100 :
             name.Contains("bus clock") ? 96 :
             name.Contains("bclk") ? 92 :
@@ -274,7 +272,7 @@ public partial class MainWindow : Window
             name.Contains("external clock") ? 84 :
             0);
 
-        var cacheClock = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
+        var cacheClock = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
             name.Contains("llc") ? 100 :
             name.Contains("ring") ? 98 :
             name.Contains("cache") ? 96 :
@@ -290,7 +288,7 @@ public partial class MainWindow : Window
             name.Contains("uclk") ? 76 :
             0);
 
-        var cpuCurrent = GetSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Current, name =>
+        var cpuCurrent = FindBestSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Current, name =>
             name.Contains("vr") ? 100 :
             name.Contains("vrm") ? 96 :
             name.Contains("vout") ? 94 :
@@ -344,7 +342,7 @@ public partial class MainWindow : Window
         // The second lambda bounds acceptable readings. A core temperature must lie strictly
         // between -30 and 200 to count. Names containing "hot" are kept out of the loose matches
         // so the hot spot is not taken for the core.
-        var coreTemperature = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
+        var coreTemperature = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
             name == "gpu core" ? 100 :
             name == "gpu temperature" ? 98 :
             name == "gpu edge" ? 96 :
@@ -357,7 +355,7 @@ public partial class MainWindow : Window
 
         // The memory/vram test comes first, so a name like "gpu memory hotspot" scores 0 here
         // instead of 96. It is left for the memory temperature below.
-        var hotSpotTemperature = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
+        var hotSpotTemperature = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
             name.Contains("memory") || name.Contains("vram") ? 0 :
             name == "gpu hot spot" || name == "gpu hotspot" ? 100 :
             name == "hot spot" || name == "hotspot" ? 98 :
@@ -367,7 +365,7 @@ public partial class MainWindow : Window
             0,
             value => value > -30d && value < 220d);
 
-        var memoryTemperature = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
+        var memoryTemperature = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Temperature, name =>
             name == "gpu memory junction" ? 100 :
             name == "memory junction" ? 98 :
             name == "gpu memory" ? 96 :
@@ -382,7 +380,7 @@ public partial class MainWindow : Window
 
         // The upper bound of 100.5 lets a load that slightly overshoots 100 through, while larger
         // values are rejected.
-        var totalLoad = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Load, name =>
+        var totalLoad = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Load, name =>
             name == "gpu core" ? 100 :
             name == "gpu" ? 98 :
             name == "graphics" ? 96 :
@@ -393,7 +391,7 @@ public partial class MainWindow : Window
 
         // Exact board-power names outrank package, ASIC and chip power. A partial-chip figure is
         // used only when no whole-board reading exists. Readings of 2000 or more are ignored.
-        var boardPower = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Power, name =>
+        var boardPower = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Power, name =>
             name == "gpu total board power" || name == "total board power" ? 100 :
             name == "gpu board power" || name == "board power" ? 98 :
             name == "gpu package power" ? 96 :
@@ -410,7 +408,7 @@ public partial class MainWindow : Window
 
         // Names containing "effective" are excluded from the loose matches, so the plain core
         // clock is preferred over an effective one.
-        var coreClock = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
+        var coreClock = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
             name == "gpu core" ? 100 :
             name == "gpu core clock" ? 98 :
             name == "graphics clock" ? 96 :
@@ -420,7 +418,7 @@ public partial class MainWindow : Window
             0,
             value => value >= 0d && value < 10000d);
 
-        var memoryClock = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
+        var memoryClock = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Clock, name =>
             name == "gpu memory" ? 100 :
             name == "gpu memory clock" ? 98 :
             name == "memory clock" ? 95 :
@@ -432,7 +430,7 @@ public partial class MainWindow : Window
 
         // Only readings strictly between 0 and 5 are accepted, so a zero or missing voltage never
         // counts.
-        var coreVoltage = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Voltage, name =>
+        var coreVoltage = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Voltage, name =>
             name == "gpu core" ? 100 :
             name == "gpu core voltage" ? 98 :
             name == "vddc" ? 96 :
@@ -446,7 +444,7 @@ public partial class MainWindow : Window
         // Loose matches drop any name containing a 2, so a second fan is not taken for the first.
         // The exact "gpu" name here refers to a fan-type sensor, not the load sensor of the same
         // name.
-        var fanRpm = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Fan, name =>
+        var fanRpm = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Fan, name =>
             name == "gpu fan" || name == "gpu" ? 100 :
             name == "gpu fan 1" || name == "gpu fan #1" ? 98 :
             name == "fan 1" || name == "fan #1" ? 92 :
@@ -457,7 +455,7 @@ public partial class MainWindow : Window
 
         // Same name rules as the RPM pick, applied to Control sensors read as a percentage up to
         // 100.5.
-        var fanPercent = GetMatchingSensor(sensors, LibreHardwareMonitor.Hardware.SensorType.Control, name =>
+        var fanPercent = FindBestValidSensorValue(sensors, LibreHardwareMonitor.Hardware.SensorType.Control, name =>
             name == "gpu fan" || name == "gpu" ? 100 :
             name == "gpu fan 1" || name == "gpu fan #1" ? 98 :
             name == "fan 1" || name == "fan #1" ? 92 :

@@ -11,7 +11,7 @@ using SensorType = LibreHardwareMonitor.Hardware.SensorType;
 using Window = System.Windows.Window;
 namespace CpuTool;
 
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 {
 	/// <summary>
 	/// Rebuilds every dashboard section from scratch each tick. Sections are cleared first, so
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, IComponentConnector
 		AmdCpuSensorSnapshot amdLegacyFallbackSnapshot = null;
 		if (!hasCpuHardware)
 		{
-			amdLegacyFallbackSnapshot = GetAmdLegacyFallbackSnapshot(forceLoad: true);
+			amdLegacyFallbackSnapshot = GetAmdLegacyFallbackSnapshot(lhmSensorsIncomplete: true);
 		}
 		if (amdLegacyFallbackSnapshot != null)
 		{

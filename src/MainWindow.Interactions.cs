@@ -281,23 +281,23 @@ namespace CpuTool
         {
             Dictionary<string, double> values = new Dictionary<string, double>();
 
-            double load = OverlayCpuLoadValue;
+            double load = overlayCpuLoadValue;
             if (load > 0)
                 values["CPU Load"] = load;
 
-            double temp = OverlayCpuTempValue;
+            double temp = overlayCpuTempValue;
             if (temp > 0)
                 values["CPU Temp"] = temp;
 
-            double power = OverlayCpuPowerValue;
+            double power = overlayCpuPowerValue;
             if (power > 0)
                 values["CPU Power"] = power;
 
-            double clock = OverlayCpuClockValue;
+            double clock = overlayCpuClockValue;
             if (clock > 0)
                 values["CPU Clock"] = clock;
 
-            double fan = OverlayCpuFanValue;
+            double fan = overlayCpuFanValue;
             if (fan > 0)
                 values["CPU Fan"] = fan;
 

@@ -20,8 +20,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LibreHardwareMonitor.Hardware;
-using GpuCoreTray.Gpu;
-using GpuCoreTray.Rtss;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -61,7 +59,7 @@ using System.Windows.Shapes;
 
 namespace CpuTool;
 
-public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class MainWindow : Window
 {
     private static IEnumerable<IHardware> WalkFanHardware(IHardware hardware)
     {

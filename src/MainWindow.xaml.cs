@@ -1,7 +1,6 @@
 using CpuTool.Hardware.AmdLegacy;
 using CpuTool.Hardware.IntelLegacy;
 using CpuTool.Overclock.OC;
-using CpuTool.Services;
 using LibreHardwareMonitor.Hardware;
 using System;
 using System.Diagnostics;
@@ -111,19 +110,6 @@ namespace CpuTool
         private bool _fanCurveEditorInitialized = false;
         private bool _zeroGravityLayout = false;
 
-        /// <summary>
-        /// Fan curve points in °C, ascending. Each entry pairs by index with _fanCurveSpeeds, and
-        /// both arrays must keep the same length or the curve lookup returns 0.
-        /// </summary>
-        private readonly int[] _fanCurveTemperatures = { 30, 35, 40, 45, 50, 60, 70, 80 };
-
-        /// <summary>
-        /// Fan duty in percent for the matching temperature point. Values outside 0..100 are
-        /// clamped when read. readonly fixes only the array reference, so the entries can still be
-        /// edited in place.
-        /// </summary>
-        private readonly int[] _fanCurveSpeeds = { 64, 64, 64, 66, 67, 68, 69, 72 };
-
         private float packageTemp;
         private float cpuSensorLoad;
         private DispatcherTimer wheaTimer;
@@ -138,8 +124,6 @@ namespace CpuTool
         private double overlayCpuFanValue;
         private double overlayCpuPowerValue;
         private double overlayGpuFanValue;
-        private Brush? _fanGraphBrush;
-        private string _activeSkinName = "CyberRed";
         /// <summary>
         /// These properties look the brush up on every access, so they always return whatever the
         /// current skin last stored under the key. The cast fails if a skin stores a non-brush
@@ -307,8 +291,7 @@ namespace CpuTool
         /// <summary>
         /// Maps a temperature onto the fan curve by linear interpolation between the two
         /// surrounding points and returns a duty percentage clamped to 0..100. Example: 42 °C lies
-        /// between 40 °C (64) and 45 °C (66), so t = 0.4 and the speed is 64 + 2 × 0.4 = 64.8,
-        /// which rounds to 65.
+        /// between 40 °C (30) and 50 °C (40), so t = 0.2 and the speed is 30 + 10 × 0.2 = 32.
         /// </summary>
         private int GetFanCurveSpeedForTemperature(double gpuTemperatureCelsius)
         {
