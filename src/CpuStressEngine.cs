@@ -32,7 +32,7 @@ namespace CpuTool
 
         public void StartExtreme(int threads)
         {
-            int workerFloats = ExtremeWorkingSetBytes / sizeof(float) / Math.Max(1, threads);
+            int workerFloats = ExtremeWorkingSetBytes / sizeof(float) / threads;
             Start(threads, token => RunExtreme(workerFloats, token));
         }
 
@@ -56,10 +56,6 @@ namespace CpuTool
         private void Start(int threads, Action<CancellationToken> work)
         {
             Stop();
-
-            // The core slider can be at 0; one worker still runs, so Stop and the result dialog
-            // behave as for any other run.
-            threads = Math.Max(1, threads);
 
             _cancellation = new CancellationTokenSource();
             var token = _cancellation.Token;
