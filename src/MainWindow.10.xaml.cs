@@ -203,7 +203,7 @@ namespace CpuTool
 
         private void ToggleCorePanelButton_Click(object sender, RoutedEventArgs e)
         {
-            // Disabled (panel replaced with classic minimal window)
+            SetSidePanel(SidePanelMode.CorePanel);
         }
 
 
@@ -212,7 +212,7 @@ namespace CpuTool
             object sender,
             RoutedEventArgs e)
         {
-            // Disabled (panel replaced with classic minimal window)
+            SetSidePanel(SidePanelMode.OverclockPanel);
         }
 
 

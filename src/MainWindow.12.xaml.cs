@@ -486,7 +486,7 @@ partial class MainWindow
         Grid.SetColumn(sidePanels, 2);
 
         CoresPanel = new Grid();
-        CoreUsagePanel = new Border { Visibility = Visibility.Collapsed, Child = CoresPanel };
+        CoreUsagePanel = new Border { Width = 0, Child = CoresPanel };
         sidePanels.Children.Add(CoreUsagePanel);
 
         StackPanel overclockContent = new();
@@ -538,7 +538,7 @@ partial class MainWindow
         overclockButtons.Children.Add(ApplyOverclockButton);
         overclockContent.Children.Add(overclockButtons);
 
-        OverclockPanel = new Border { Visibility = Visibility.Collapsed, Child = overclockContent };
+        OverclockPanel = new Border { Width = 0, Child = overclockContent };
         sidePanels.Children.Add(OverclockPanel);
 
         StackPanel fanContent = new();
@@ -599,15 +599,21 @@ partial class MainWindow
         BoardFanChannelsPanel = new StackPanel();
         fanContent.Children.Add(BoardFanChannelsPanel);
 
-        FanControlPanel = new Border { Visibility = Visibility.Collapsed, Child = new ScrollViewer { Content = fanContent } };
+        FanControlPanel = new Border { Width = 0, Child = new ScrollViewer { Content = fanContent } };
         sidePanels.Children.Add(FanControlPanel);
 
         StackPanel stressContent = new();
         StressDurationBox = new ComboBox();
-        CpuStressCoreSlider = new Slider();
+        foreach (string duration in new[] { "1 minute", "5 minutes", "10 minutes", "30 minutes", "60 minutes" })
+            StressDurationBox.Items.Add(new ComboBoxItem { Content = duration });
+        StressDurationBox.SelectedIndex = 1;
+        CpuStressCoreSlider = new Slider { Minimum = 1 };
         CpuStressButton = CreateButton("CPU stress", CpuStressButton_Click);
         CpuExtremeStressButton = CreateButton("CPU extreme stress", CpuExtremeStressButton_Click);
         GpuStressLevelBox = new ComboBox();
+        foreach (string level in new[] { "Light", "Medium", "Extreme" })
+            GpuStressLevelBox.Items.Add(new ComboBoxItem { Content = level });
+        GpuStressLevelBox.SelectedIndex = 1;
         GpuStressFullscreenCheckBox = new CheckBox { Content = "Fullscreen" };
         GpuStressButton = CreateButton("GPU stress", GpuStressButton_Click);
         StressTimerText = new TextBlock();
@@ -623,7 +629,7 @@ partial class MainWindow
         stressContent.Children.Add(CreateButton("Reset timer", ResetStressTimerButton_Click));
         stressContent.Children.Add(StopStressButton);
 
-        StressTestPanel = new Border { Visibility = Visibility.Collapsed, Child = stressContent };
+        StressTestPanel = new Border { Width = 0, Child = stressContent };
         sidePanels.Children.Add(StressTestPanel);
 
         contentGrid.Children.Add(sidePanels);

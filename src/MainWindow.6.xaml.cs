@@ -497,7 +497,7 @@ namespace CpuTool
                 "• Tray minimization support\n\n" +
 
                 "Sensor availability and accuracy depend on hardware, drivers and operating system support. " +
-                "HDT Lite does not provide benchmarks, stress tests, GPU tuning or fan control."
+                "HDT Lite does not provide benchmarks or GPU tuning."
             );
         }
 

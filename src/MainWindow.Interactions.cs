@@ -148,10 +148,12 @@ namespace CpuTool
 
         private void ToggleFanControlPanelButton_Click(object sender, RoutedEventArgs e)
         {
+            SetSidePanel(SidePanelMode.FanControlPanel);
         }
 
         private void ToggleStressTestPanelButton_Click(object sender, RoutedEventArgs e)
         {
+            SetSidePanel(SidePanelMode.StressTestPanel);
         }
 
         private void StopStressButton_Click(object sender, RoutedEventArgs e)
