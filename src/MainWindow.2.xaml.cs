@@ -567,5 +567,42 @@ namespace CpuTool
             ApplySkin(8);
             RefreshDynamicSkinSections();
         }
+
+        private void RainbowABCDSkin_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            ApplySkin(9);
+            RefreshDynamicSkinSections();
+        }
+
+        private void YellowChameleonSkin_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            ApplySkin(10);
+            RefreshDynamicSkinSections();
+        }
+
+        private void DreamingOfZionSkin_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            ApplySkin(11);
+            RefreshDynamicSkinSections();
+        }
+
+        /// <summary>
+        /// The sensor cards and the system information rows copied the skin's brushes, shadow and
+        /// layout when they were built, so they are built again. The sensor rows come back on the
+        /// next tick; the peaks survive because they live in their own dictionaries.
+        /// </summary>
+        private void RefreshDynamicSkinSections()
+        {
+            SensorsPanel.Children.Clear();
+            SystemInfoPanel.Children.Clear();
+            sensorValues.Clear();
+            infoValues.Clear();
+            // InitSensorSections returns while the flag is set, and AddInfoHeader gives the top
+            // margin only to a card built while no card is open.
+            sensorsInitialized = false;
+            currentInfoSectionPanel = null;
+            InitSensorSections();
+            LoadSystemInformation();
+        }
     }
 }

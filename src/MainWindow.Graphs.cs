@@ -19,6 +19,8 @@ namespace CpuTool
 {
     public partial class MainWindow : Window
     {
+        private Effect HdtRedGlowEffect => (Effect)Resources["HdtRedGlow"];
+
         private Brush GetPlus12VoltageBrush(double v)
         {
             if (IsBlackNoirSkin) return HdtValueBrush;

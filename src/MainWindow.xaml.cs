@@ -138,6 +138,24 @@ namespace CpuTool
         private Brush HdtRedDimBrush => (Brush)Resources["HdtRedDimBrush"];
         private Brush HdtSoftBorderBrush => (Brush)Resources["HdtSoftBorderBrush"];
         private Brush HdtMaxBoxBrush => (Brush)Resources["HdtMaxBoxBrush"];
+        private Brush HdtValueBrush => (Brush)Resources["HdtValueTextBrush"];
+        // Only the skins from Black Noir on assign HdtMaxValueTextBrush, and these are read only
+        // while one of them is active.
+        private Brush BlackNoirMaxBrush => (Brush)Resources["HdtMaxValueTextBrush"];
+        private Brush RainbowMaxBrush => (Brush)Resources["HdtMaxValueTextBrush"];
+        private Brush YellowChameleonMaxBrush => (Brush)Resources["HdtMaxValueTextBrush"];
+        private Brush RainbowValueBrush => (Brush)Resources["HdtValueTextBrush"];
+        private Brush YellowChameleonValueBrush => (Brush)Resources["HdtValueTextBrush"];
+        private bool IsBlackNoirSkin => _activeSkinName == "BlackNoir";
+        private bool IsRainbowABCDSkin => _activeSkinName == "RainbowABCD";
+        private bool IsYellowChameleonSkin => _activeSkinName == "YellowChameleon";
+        private bool IsDreamingOfZionSkin => _activeSkinName == "DreamingOfZion";
+
+        /// <summary>
+        /// The fallback serves a read made before the first skin has filled the dictionary.
+        /// </summary>
+        private Brush HdtBrush(string key, Brush fallback) => Resources[key] as Brush ?? fallback;
+
         private double currentCpuVoltageValue;
 
         private enum SidePanelMode
@@ -235,6 +253,8 @@ namespace CpuTool
 
             return image;
         }
+
+        private SolidColorBrush HdtSolid(string hex) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
 
         private void ApplySkin(int skinIndex)
         {

@@ -440,6 +440,8 @@ namespace CpuTool
             }
         }
 
+        private System.Windows.Media.Effects.Effect HdtPanelShadowEffect() => (System.Windows.Media.Effects.Effect)Resources["HdtPanelShadow"];
+
         private StackPanel CreateSection(string title)
         {
             StackPanel contentPanel = new StackPanel
