@@ -331,7 +331,14 @@ partial class MainWindow
             return button;
         }
 
+        // The window draws its own title bar, and Opacity (the Transparency menu) needs a layered
+        // window; the skin's HdtWindowBrush is painted by MainBackgroundGrid instead.
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+
         MainBackgroundGrid = new Grid();
+        DynamicResource(MainBackgroundGrid, Panel.BackgroundProperty, "HdtWindowBrush");
         MainBackgroundGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         MainBackgroundGrid.RowDefinitions.Add(new RowDefinition());
 

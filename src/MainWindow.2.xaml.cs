@@ -484,29 +484,10 @@ namespace CpuTool
             {
                 ZeroGravitySkinMenuItem.IsChecked = currentThemeSkinIndex == 7;
             }
-            // Looked up by name at run time. FindName returns null when nothing is registered
-            // under that name, and the as cast gives null for an element that is not a MenuItem.
-            // Either case skips the item.
-            var blackNoirItem = FindName("BlackNoirSkinMenuItem") as System.Windows.Controls.MenuItem;
-            if (blackNoirItem != null)
-            {
-                blackNoirItem.IsChecked = currentThemeSkinIndex == 8;
-            }
-            var rainbowItem = FindName("RainbowABCDSkinMenuItem") as System.Windows.Controls.MenuItem;
-            if (rainbowItem != null)
-            {
-                rainbowItem.IsChecked = currentThemeSkinIndex == 9;
-            }
-            var yellowChameleonItem = FindName("YellowChameleonSkinMenuItem") as System.Windows.Controls.MenuItem;
-            if (yellowChameleonItem != null)
-            {
-                yellowChameleonItem.IsChecked = currentThemeSkinIndex == 10;
-            }
-            var dreamingOfZionItem = FindName("DreamingOfZionSkinMenuItem") as System.Windows.Controls.MenuItem;
-            if (dreamingOfZionItem != null)
-            {
-                dreamingOfZionItem.IsChecked = currentThemeSkinIndex == 11;
-            }
+            BlackNoirSkinMenuItem.IsChecked = currentThemeSkinIndex == 8;
+            RainbowABCDSkinMenuItem.IsChecked = currentThemeSkinIndex == 9;
+            YellowChameleonSkinMenuItem.IsChecked = currentThemeSkinIndex == 10;
+            DreamingOfZionSkinMenuItem.IsChecked = currentThemeSkinIndex == 11;
         }
 
         /// <summary>
