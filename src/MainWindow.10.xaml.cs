@@ -372,6 +372,72 @@ namespace CpuTool
             RestoreSavedFanControlMode();
         }
 
+        /// <summary>
+        /// Sends the current fan mode to the GPU, so the card follows the check boxes after a
+        /// load, a restore or the Default button.
+        /// </summary>
+        private void RestoreSavedFanControlMode()
+        {
+            switch (_fanControlMode)
+            {
+                case FanControlMode.Manual:
+                    ApplyManualFanSpeed();
+                    break;
+
+                case FanControlMode.Curve:
+                    // -1 never matches a target, so the curve speed is sent even if it equals
+                    // the last one.
+                    _lastAppliedFanCurveSpeed = -1;
+                    UpdateFanCurveControl();
+                    break;
+
+                case FanControlMode.Auto:
+                    switch (_activeOverclockGpuVendor)
+                    {
+                        case OverclockGpuVendor.Nvidia:
+                            if (_nvidiaGpuControl == null)
+                            {
+                                return;
+                            }
+
+                            // As in FanAutoCheckBox_Changed, the fan count may not have been read
+                            // yet, and auto mode is requested only when fans exist.
+                            if (_nvidiaGpuControl.FanCount == 0)
+                            {
+                                _nvidiaGpuControl.TryGetFanCount(
+                                    out _,
+                                    out _);
+                            }
+
+                            if (_nvidiaGpuControl.FanCount > 0 &&
+                                !_nvidiaGpuControl.TryRestoreAllFansAuto(
+                                    out string nvidiaAutoMessage))
+                            {
+                                ShowOverclockError(
+                                    "Failed to restore automatic fan control.",
+                                    nvidiaAutoMessage);
+                            }
+                            break;
+
+                        case OverclockGpuVendor.Amd:
+                            if (_amdGpuControl == null || !_amdGpuControl.SupportsFanTuning)
+                            {
+                                return;
+                            }
+
+                            if (!_amdGpuControl.TryRestoreDefaultFanControl(
+                                out string amdAutoMessage))
+                            {
+                                ShowOverclockError(
+                                    "Failed to restore automatic fan control.",
+                                    amdAutoMessage);
+                            }
+                            break;
+                    }
+                    break;
+            }
+        }
+
         private void WakeGpuButton_Click(object sender, RoutedEventArgs e)
         {
             // The lambda reads the field on every call, so the wake window sees the live GPU load
@@ -1075,6 +1141,33 @@ namespace CpuTool
         }
 
 
+        private void CoreClockSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (_isUpdatingOverclockControls)
+            {
+                return;
+            }
+
+            if (!EnsureOverclockControlsUnlocked())
+            {
+                LoadCoreClockValues();
+                return;
+            }
+
+            int value = (int)Math.Round(e.NewValue);
+
+            if (CoreClockValueText != null)
+            {
+                CoreClockValueText.Text = $"{value:+#;-#;0} MHz";
+            }
+
+            if (CoreClockInputTextBox != null)
+            {
+                CoreClockInputTextBox.Text = value.ToString();
+            }
+        }
+
+
         private void VoltageSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (_isUpdatingOverclockControls)
@@ -1113,6 +1206,47 @@ namespace CpuTool
             if (VoltageInputTextBox != null)
             {
                 VoltageInputTextBox.Text = value.ToString();
+            }
+        }
+
+
+        private void PowerLimitSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (_isUpdatingOverclockControls)
+            {
+                return;
+            }
+
+            if (!EnsureOverclockControlsUnlocked())
+            {
+                LoadPowerLimitValues();
+                return;
+            }
+
+            int value = (int)Math.Round(e.NewValue);
+
+            if (PowerLimitValueText != null)
+            {
+                switch (_activeOverclockGpuVendor)
+                {
+                    // NVIDIA reports the limit in watts, AMD as a percentage offset.
+                    case OverclockGpuVendor.Nvidia:
+                        PowerLimitValueText.Text = $"{value} W";
+                        break;
+
+                    case OverclockGpuVendor.Amd:
+                        PowerLimitValueText.Text = $"{value:+#;-#;0}%";
+                        break;
+
+                    default:
+                        PowerLimitValueText.Text = value.ToString();
+                        break;
+                }
+            }
+
+            if (PowerLimitInputTextBox != null)
+            {
+                PowerLimitInputTextBox.Text = value.ToString();
             }
         }
     }

@@ -465,6 +465,72 @@ namespace CpuTool
 
             return card;
         }
+        private static int ClampFanPWM(int percent)
+        {
+            // Control sensors take their duty in percent.
+            return Math.Clamp(percent,0,100);
+        }
+
+        /// <summary>
+        /// Drives the fan at a fixed duty. False when the control takes no software value or the
+        /// write throws, so the caller can drop the card back to automatic.
+        /// </summary>
+        private bool SetBoardFan(BoardFanChannel ch,int percent)
+        {
+            var control=ch.Control.Control;
+            if(control==null) return false;
+            try{control.SetSoftware(percent);}
+            catch{return false;}
+            ch.SpeedText.Text=$"{percent}%";
+            SaveBoardFanStates();
+            return true;
+        }
+
+        /// <summary>
+        /// Null hands the fan back to the board with SetDefault; a value is written as SetBoardFan
+        /// writes it.
+        /// </summary>
+        private void ApplyBoardFan(BoardFanChannel ch,int? percent)
+        {
+            if(percent.HasValue)
+            {
+                SetBoardFan(ch,percent.Value);
+                return;
+            }
+            // As in the Auto restore, a failed write is ignored: there is no mode left to fall
+            // back to.
+            try{ch.Control.Control?.SetDefault();}catch{}
+            ch.SpeedText.Text="Auto";
+            SaveBoardFanStates();
+        }
+
+        private void CurveChanged(BoardFanChannel ch)
+        {
+            if(ch.Suppress) return;
+            bool curve=ch.Curve.IsChecked==true;
+            ch.Canvas.IsEnabled=curve;
+            if(curve)
+            {
+                // Curve mode leaves Auto unchecked, as a restored curve does. Under Suppress the
+                // Unchecked handler does not write the manual value in between.
+                ch.Suppress=true;
+                ch.Auto.IsChecked=false;
+                ch.Suppress=false;
+                ch.Slider.IsEnabled=false;
+                ch.ManualInput.IsEnabled=false;
+                ApplyBoardFanCurve(ch);
+                SaveBoardFanStates();
+            }
+            // Leaving the curve goes to the mode the Auto box shows, Manual when it is unchecked.
+            else if(ch.Auto.IsChecked==true)
+                ApplyBoardFan(ch,null);
+            else
+            {
+                ch.Slider.IsEnabled=true;
+                ch.ManualInput.IsEnabled=true;
+                SetBoardFan(ch,ClampFanPWM((int)Math.Round(ch.Slider.Value)));
+            }
+        }
         private void RenderBoardFanCurve(BoardFanChannel ch)
         {
             double w=ch.Canvas.ActualWidth;

@@ -207,6 +207,10 @@ partial class MainWindow
         /// -1 means no curve point is being dragged.
         /// </summary>
         public int DragIndex = -1;
+        /// <summary>
+        /// Set while code changes the card's controls, so their handlers don't write to the fan.
+        /// </summary>
+        public bool Suppress;
         public ComboBox? TemperatureSourceCombo;
         public CheckBox? Auto;
         public CheckBox? Curve;

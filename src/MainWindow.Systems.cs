@@ -326,6 +326,34 @@ namespace CpuTool
             }
         }
 
+        private void FanCurveCanvas_Loaded(
+            object sender,
+            RoutedEventArgs e)
+        {
+            // The editor and the axis are built on the first Loaded and kept on later ones. The
+            // mode visuals are applied again, because a mode loaded earlier found no points to
+            // colour.
+            InitializeFanCurveEditor();
+            InitializeFanCurveTemperatureAxis();
+            UpdateFanControlModeVisuals();
+            RenderFanCurveEditor();
+            RenderFanCurveTemperatureAxis();
+        }
+
+        private void FanCurveCanvas_SizeChanged(
+            object sender,
+            SizeChangedEventArgs e)
+        {
+            // SizeChanged can come before Loaded, when the axis has no lines to place yet.
+            if (!_fanCurveEditorInitialized)
+            {
+                return;
+            }
+
+            RenderFanCurveEditor();
+            RenderFanCurveTemperatureAxis();
+        }
+
         private void FinishFanCurvePointDragging()
         {
             if (_draggedFanCurvePointIndex < 0)
@@ -652,6 +680,35 @@ namespace CpuTool
                 $"{(int)Math.Round(FanSpeedSlider.Value)}%";
 
             UpdateFanControlModeVisuals();
+        }
+
+        private void FanSpeedSlider_ValueChanged(
+            object sender,
+            RoutedPropertyChangedEventArgs<double> e)
+        {
+            // Loading the fan limits sets the range, which can move the value without a user
+            // choice.
+            if (_isUpdatingOverclockControls)
+            {
+                return;
+            }
+
+            var fanSpeed = (int)Math.Round(e.NewValue);
+
+            if (FanSpeedInputTextBox != null)
+            {
+                FanSpeedInputTextBox.Text = fanSpeed.ToString();
+            }
+
+            // Only Manual mode sends the slider to the fans; the preview handler switches to it
+            // when the slider is grabbed.
+            if (_fanControlMode != FanControlMode.Manual)
+            {
+                return;
+            }
+
+            ApplyManualFanSpeed();
+            SaveCurrentFanControlState();
         }
 
         private void UpdateFanControlModeVisuals()

@@ -143,6 +143,27 @@ public partial class MainWindow : Window
         return null;
     }
 
+    private sealed partial class BoardFanTemperatureSource
+    {
+        public string Key { get; }
+        public string Label { get; }
+
+        /// <summary>
+        /// The reading only decides whether the source is listed. It is not kept: the list
+        /// survives refreshes that change readings alone, so a shown value would go stale.
+        /// </summary>
+        public BoardFanTemperatureSource(string key, string label, double value)
+        {
+            Key = key;
+            Label = label;
+        }
+
+        /// <summary>
+        /// The combo box has no DisplayMemberPath, so this is the text it shows.
+        /// </summary>
+        public override string ToString() => Label;
+    }
+
     private List<BoardFanTemperatureSource> GetAvailableBoardFanTemperatureSources()
     {
         var result = new List<BoardFanTemperatureSource>();
