@@ -227,6 +227,38 @@ namespace CpuTool
 
         private void InitializeOverclockEngine()
         {
+            // The panel drives the GPU the dashboard monitors; any other kind leaves no engine.
+            switch (GetPreferredMonitoringGpu()?.HardwareType)
+            {
+                case HardwareType.GpuNvidia:
+                    _nvidiaGpuControl = new();
+                    _activeOverclockGpuVendor = OverclockGpuVendor.Nvidia;
+                    break;
+
+                case HardwareType.GpuAmd:
+                    _amdGpuControl = new();
+                    _activeOverclockGpuVendor = OverclockGpuVendor.Amd;
+                    break;
+            }
+
+            // Loaded as after a restore: the input boxes follow the sliders, rounded.
+            LoadCoreClockValues();
+            LoadMemoryClockValues();
+            LoadVoltageValues();
+            LoadPowerLimitValues();
+            LoadFanValues();
+
+            CoreClockInputTextBox.Text =
+                ((int)Math.Round(CoreClockSlider.Value)).ToString();
+
+            MemoryClockInputTextBox.Text =
+                ((int)Math.Round(MemoryClockSlider.Value)).ToString();
+
+            VoltageInputTextBox.Text =
+                ((int)Math.Round(VoltageSlider.Value)).ToString();
+
+            PowerLimitInputTextBox.Text =
+                ((int)Math.Round(PowerLimitSlider.Value)).ToString();
         }
 
 

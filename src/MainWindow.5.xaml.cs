@@ -799,6 +799,8 @@ private DateTime detected3DProcessSince = DateTime.MinValue;
             CoreSlider.Maximum = Environment.ProcessorCount;
             LoadCpuInfo();
             InitCpuCores();
+            InitializeOverclockEngine();
+            InitializeBoardFanControl();
             StartMonitoring();
         }
 

@@ -346,6 +346,29 @@ public partial class MainWindow : Window
 
     private void InitializeBoardFanControl()
     {
+        LoadBoardFanStates();
+        foreach (var hw in AllFanHardware().Where(h => !IsGpuHardware(h)))
+        {
+            // Tach and control sensors are paired within one chip, where their names and indexes
+            // correspond.
+            var fans = hw.Sensors.Where(s => s.SensorType == SensorType.Fan).ToList();
+            var used = new HashSet<ISensor>();
+            foreach (var control in hw.Sensors.Where(s => s.SensorType == SensorType.Control && s.Control is not null))
+            {
+                var fan = MatchFanSensor(control, fans, used);
+                if (fan != null) used.Add(fan);
+                var ch = new BoardFanChannel { Hardware = hw, Fan = fan, Control = control };
+                // The card numbers pumps and case fans by the channels listed before it, so the
+                // channel is listed first.
+                _boardFanChannels.Add(ch);
+                BoardFanChannelsPanel.Children.Add(CreateBoardFanCard(ch));
+                ApplySavedBoardFanState(ch);
+            }
+        }
+
+        _boardFansInitialized = true;
+        _boardFanTimer.Tick += BoardFanTimer_Tick;
+        _boardFanTimer.Start();
     }
 
     /// <summary>
