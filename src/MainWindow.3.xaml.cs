@@ -248,6 +248,114 @@ public partial class MainWindow : Window
         trayTemperatureLastRoundedValues.Clear();
     }
 
+    /// <summary>
+    /// The tray offers the temperatures the board fans can follow, read the same way, so the
+    /// icon shows what the window shows. Only sources with a reading now are listed.
+    /// </summary>
+    private List<TrayTemperatureSource> GetAvailableTrayTemperatureSources()
+    {
+        var sources = new List<TrayTemperatureSource>();
+        foreach (var (key, label) in new[] { ("CPU", "CPU"), ("GPU", "GPU"), ("MB", "Motherboard") })
+        {
+            if (ReadBoardFanTemperature(key).HasValue)
+                sources.Add(new TrayTemperatureSource { Key = key, Label = label, ReadValue = () => ReadBoardFanTemperature(key) });
+        }
+
+        return sources;
+    }
+
+    private void LoadTrayTemperatureSelection()
+    {
+        // Kept beside the other tray settings. A missing or unreadable value leaves nothing
+        // selected, so no temperature icon appears.
+        try
+        {
+            using RegistryKey? settingsKey = Registry.CurrentUser.OpenSubKey(@"Software\HDTLite", false);
+            if (settingsKey?.GetValue(TrayTemperatureRegistryValue) is string[] keys)
+                selectedTrayTemperatureSensors.UnionWith(keys);
+        }
+        catch
+        {
+        }
+    }
+
+    private void SaveTrayTemperatureSelection()
+    {
+        // A multi-string holds one key per entry, so no separator has to be kept out of the keys.
+        // A failed save only loses the choice for the next start.
+        try
+        {
+            using RegistryKey settingsKey = Registry.CurrentUser.CreateSubKey(@"Software\HDTLite");
+            settingsKey.SetValue(TrayTemperatureRegistryValue, selectedTrayTemperatureSensors.ToArray(), RegistryValueKind.MultiString);
+        }
+        catch
+        {
+        }
+    }
+
+    private void TrayTemperatureView_Click(object sender, RoutedEventArgs e)
+    {
+        // Built like the support dialog: the rounded Border is the frame, so Escape closes the
+        // dialog without applying anything.
+        Window dialog = new()
+        {
+            Width = 320,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            WindowStyle = WindowStyle.None,
+            ResizeMode = ResizeMode.NoResize,
+            AllowsTransparency = true,
+            Background = Brushes.Transparent,
+            Owner = this
+        };
+
+        StackPanel panel = new();
+        TextBlock title = new() { Text = "Tray temperature view", FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) };
+        title.SetResourceReference(TextBlock.ForegroundProperty, "HdtRedBrush");
+        panel.Children.Add(title);
+
+        var checkBoxes = new List<(string Key, CheckBox Box)>();
+        foreach (var source in GetAvailableTrayTemperatureSources())
+        {
+            CheckBox box = new() { Content = source.Label, IsChecked = selectedTrayTemperatureSensors.Contains(source.Key), Margin = new Thickness(0, 3, 0, 3) };
+            box.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
+            checkBoxes.Add((source.Key, box));
+            panel.Children.Add(box);
+        }
+
+        Button okButton = new() { Content = "OK", Width = 110, Height = 32, Margin = new Thickness(0, 16, 0, 0), FontWeight = FontWeights.Bold, Style = (Style)FindResource("GrayButtonStyle") };
+        okButton.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
+        okButton.SetResourceReference(Control.BackgroundProperty, "HdtButtonBrush");
+        okButton.Click += (_, _) => dialog.DialogResult = true;
+        panel.Children.Add(okButton);
+
+        Border shell = new() { Child = panel, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(22) };
+        shell.SetResourceReference(Border.BackgroundProperty, "HdtPanelBrush");
+        shell.SetResourceReference(Border.BorderBrushProperty, "HdtSoftBorderBrush");
+        dialog.Content = shell;
+        dialog.KeyDown += (_, ev) =>
+        {
+            if (ev.Key == Key.Escape)
+                dialog.Close();
+        };
+
+        if (dialog.ShowDialog() != true)
+            return;
+
+        // Only the listed sources change. A key chosen earlier whose sensor has no reading now
+        // stays selected, so its icon returns with the reading.
+        foreach (var (key, box) in checkBoxes)
+        {
+            if (box.IsChecked == true)
+                selectedTrayTemperatureSensors.Add(key);
+            else
+                selectedTrayTemperatureSensors.Remove(key);
+        }
+
+        SaveTrayTemperatureSelection();
+        UpdateTrayTemperatureIcons(force: true);
+    }
+
     private void CloseToTray_Click(object sender, RoutedEventArgs e)
     {
         try

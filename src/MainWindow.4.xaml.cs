@@ -158,6 +158,25 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Keeps sensors that have no value, so callers filter with HasUsableSensorValue. Only the
+    /// hardware and its direct sub-hardware are read, not deeper levels.
+    /// </summary>
+    private static void CollectSensors(LibreHardwareMonitor.Hardware.IHardware hardware, List<LibreHardwareMonitor.Hardware.ISensor> destination)
+    {
+        destination.AddRange(hardware.Sensors);
+        foreach (var subHardware in hardware.SubHardware)
+        {
+            destination.AddRange(subHardware.Sensors);
+        }
+    }
+
+    private static bool HasUsableSensorValue(LibreHardwareMonitor.Hardware.ISensor sensor)
+    {
+        // A NaN or infinite reading would decide Max and Average, so it counts as no value.
+        return sensor.Value is float value && float.IsFinite(value);
+    }
+
+    /// <summary>
     /// Returns null for non-CPU hardware or a name without amd, ryzen or threadripper. Names are
     /// lower-cased, so all checks below use lower-case text.
     /// </summary>

@@ -212,6 +212,26 @@ namespace CpuTool
             ExportDiagnosticReport_Click(sender, e);
         }
 
+        private void ExportDiagnosticReport_Click(object sender, RoutedEventArgs e)
+        {
+            // One snapshot rather than a running log: the sensors writer is open only around a
+            // single WriteSensorsLog, and is nulled again so the logging timer never writes to it
+            // after it is closed.
+            string path = CreateLogFile("Sensors", "sensors");
+            sensorsLogWriter = new StreamWriter(path);
+            try
+            {
+                WriteSensorsLog();
+            }
+            finally
+            {
+                sensorsLogWriter.Dispose();
+                sensorsLogWriter = null;
+            }
+
+            new ThemedMessageDialog("HDT Lite - Sensors Log", "The sensors report was saved to:\n" + path, "OK", false) { Owner = this }.ShowDialog();
+        }
+
         private void TemperatureLogs_Click(object sender, RoutedEventArgs e)
         {
             // Only a MenuItem sender is handled, and its IsChecked is read after the click has
@@ -564,6 +584,15 @@ namespace CpuTool
                 "All third-party trademarks, APIs, SDKs and libraries remain\n" +
                 "the property of their respective owners.";
 
+            ShowHdtInfoWindow("Trademarks & Credits", content);
+        }
+
+        /// <summary>
+        /// The help pages share one window: the title, the content in a scroll area and a close
+        /// button.
+        /// </summary>
+        private void ShowHdtInfoWindow(string title, string content)
+        {
             var closeButton = new Button
             {
                 Content = "CLOSE",
@@ -581,7 +610,7 @@ namespace CpuTool
 
             var titleText = new TextBlock
             {
-                Text = "Trademarks & Credits",
+                Text = title,
                 FontSize = 22,
                 FontWeight = FontWeights.Bold,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -613,7 +642,7 @@ namespace CpuTool
 
             var window = new Window
             {
-                Title = "Trademarks & Credits",
+                Title = title,
                 Width = 620,
                 Height = 640,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,

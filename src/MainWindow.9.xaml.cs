@@ -15,6 +15,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using LibreHardwareMonitor.Hardware;
+using Microsoft.Win32;
 using ProcessDiagnostics = System.Diagnostics.Process;
 using WpfApplication = System.Windows.Application;
 using WpfBrushes = System.Windows.Media.Brushes;
@@ -716,6 +717,67 @@ namespace CpuTool
             otherSensorsSection = CreateSection("Other / Unknown Sensors");
         }
 
+        /// <summary>
+        /// WMI and the database keys spell names differently, for example "NVIDIA GeForce RTX
+        /// 4070" against "RTX 4070", so both sides are normalized before comparing. Null when no
+        /// key matches.
+        /// </summary>
+        GpuDbEntry? FindGpuInDatabase(string gpuName)
+        {
+            string wanted = NormalizeHardwareName(gpuName);
+            return gpuDatabase.FirstOrDefault(entry => NormalizeHardwareName(entry.Key) == wanted).Value;
+        }
+
+        /// <summary>
+        /// Reads the memory size the display driver wrote under its adapter key, for example
+        /// "8 GB". "Unknown" when no adapter key matches the PNP ID or none holds a size.
+        /// </summary>
+        string GetGpuMemoryFromRegistry(string pnpId)
+        {
+            try
+            {
+                using RegistryKey? adaptersKey = Registry.LocalMachine.OpenSubKey(
+                    @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}");
+
+                foreach (string subKeyName in adaptersKey?.GetSubKeyNames() ?? [])
+                {
+                    // Only the numbered adapter keys. "Properties" beside them cannot be opened
+                    // without administrator rights and would end the search.
+                    if (!int.TryParse(subKeyName, out _))
+                        continue;
+
+                    using RegistryKey? adapterKey = adaptersKey!.OpenSubKey(subKeyName);
+
+                    // MatchingDeviceId is the part of the hardware ID the driver was matched on,
+                    // for example "pci\ven_10de&dev_2786", so it starts the WMI PNP ID in another
+                    // case.
+                    if (adapterKey?.GetValue("MatchingDeviceId") is not string matchingId ||
+                        !pnpId.StartsWith(matchingId, StringComparison.OrdinalIgnoreCase))
+                        continue;
+
+                    // qwMemorySize holds sizes of 4 GB and more. Older drivers write only the
+                    // 32-bit MemorySize, as a DWORD or as binary bytes.
+                    long bytes = (adapterKey.GetValue("HardwareInformation.qwMemorySize") ??
+                                  adapterKey.GetValue("HardwareInformation.MemorySize")) switch
+                    {
+                        long qword => qword,
+                        int dword => (uint)dword,
+                        byte[] binary => binary.Length >= 8 ? BitConverter.ToInt64(binary) : BitConverter.ToUInt32(binary),
+                        _ => 0
+                    };
+
+                    // Two decimals keep older cards readable: 1536 MB shows as 1.5 GB, not 2 GB.
+                    if (bytes > 0)
+                        return $"{bytes / 1024.0 / 1024.0 / 1024.0:0.##} GB";
+                }
+            }
+            catch
+            {
+            }
+
+            return "Unknown";
+        }
+
         void AddSeparator()
         {
             // The invisible fixed-height border is used only as vertical spacing.
@@ -893,6 +955,87 @@ namespace CpuTool
                 throttleTickCounter = 0;
                 SetThrottling(CheckThrottle());
             }
+        }
+
+        void InitCpuCores()
+        {
+            int threadCount = Environment.ProcessorCount;
+
+            cpuCounters = new PerformanceCounter[threadCount];
+            coreBars = new ProgressBar[threadCount];
+            coreLabels = new TextBlock[threadCount];
+            coreTempRuns = new Run[threadCount];
+            coreLoadRuns = new Run[threadCount];
+            // UpdateCpu gives one temperature to each pair of threads, so there is a slot per
+            // pair, rounded up so that a single thread still has one.
+            coreTemps = new float[(threadCount + 1) / 2];
+
+            // A fixed label width keeps the bars lined up while the bracketed values change
+            // length.
+            CoresPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(175) });
+            CoresPanel.ColumnDefinitions.Add(new ColumnDefinition());
+
+            for (int i = 0; i < threadCount; i++)
+            {
+                cpuCounters[i] = new PerformanceCounter("Processor", "% Processor Time", i.ToString());
+
+                coreLoadRuns[i] = new Run();
+                coreTempRuns[i] = new Run();
+                coreLabels[i] = new TextBlock { FontSize = 12.5, Margin = new Thickness(6, 2, 6, 2) };
+                // Only the name takes the label's brush, so it follows a skin change. UpdateCpu
+                // colours the two runs on every tick.
+                coreLabels[i].SetResourceReference(TextBlock.ForegroundProperty, "HdtTextBrush");
+                coreLabels[i].Inlines.Add(new Run($"Thread {i} "));
+                coreLabels[i].Inlines.Add(coreLoadRuns[i]);
+                coreLabels[i].Inlines.Add(new Run(" "));
+                coreLabels[i].Inlines.Add(coreTempRuns[i]);
+
+                coreBars[i] = new ProgressBar { Maximum = 100, Height = 8, BorderThickness = new Thickness(0), Margin = new Thickness(0, 0, 6, 0) };
+                coreBars[i].SetResourceReference(Control.BackgroundProperty, "HdtRowBrush");
+
+                CoresPanel.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(coreLabels[i], i);
+                Grid.SetRow(coreBars[i], i);
+                Grid.SetColumn(coreBars[i], 1);
+                CoresPanel.Children.Add(coreLabels[i]);
+                CoresPanel.Children.Add(coreBars[i]);
+            }
+        }
+
+        void SetThrottling(bool throttling)
+        {
+            // Called on every check, so only a change of state shows or hides the warning. A
+            // running pulse is not restarted.
+            if (throttling == isThrottling)
+                return;
+
+            isThrottling = throttling;
+
+            if (!throttling)
+            {
+                throttleTimer.Stop();
+                ThrottleWarningPanel.Visibility = Visibility.Collapsed;
+                return;
+            }
+
+            ThrottleIcon.Text = "⚠ ";
+            ThrottleWarningText.Text = "CPU throttling detected";
+            ThrottleWarningPanel.Visibility = Visibility.Visible;
+
+            if (throttleTimer == null)
+            {
+                throttleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+                throttleTimer.Tick += (_, _) =>
+                {
+                    // Swapping the two reds on each tick makes the warning pulse.
+                    pulseState = !pulseState;
+                    Brush pulseBrush = pulseState ? throttleBrightBrush : throttleDarkBrush;
+                    ThrottleIcon.Foreground = pulseBrush;
+                    ThrottleWarningText.Foreground = pulseBrush;
+                };
+            }
+
+            throttleTimer.Start();
         }
 
         void LoadCpuInfo()
