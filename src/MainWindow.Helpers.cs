@@ -9,8 +9,9 @@ namespace CpuTool
     public partial class MainWindow
     {
         /// <summary>
-        /// Keeps child 0 and removes every later child, then forgets cached values keyed by
-        /// "SectionName/". A section with only one child loses no children.
+        /// Keeps child 0 and removes every later child, then forgets the rows AddSensor keyed by
+        /// the section's hash code, so the next AddSensor builds them again. A section with only
+        /// one child loses no children.
         /// </summary>
         private void ClearSection(StackPanel section)
         {
@@ -21,7 +22,7 @@ namespace CpuTool
 
             // ToList snapshots the matching keys so removal does not change the collection being
             // enumerated.
-            foreach (string key in sensorValues.Keys.Where(key => key.StartsWith(section.Name + "/")).ToList())
+            foreach (string key in sensorValues.Keys.Where(key => key.StartsWith(section.GetHashCode() + "_")).ToList())
             {
                 sensorValues.Remove(key);
             }
