@@ -295,24 +295,19 @@ public partial class MainWindow : Window
 
     private void TrayTemperatureView_Click(object sender, RoutedEventArgs e)
     {
-        // Built like the support dialog: the rounded Border is the frame, so Escape closes the
-        // dialog without applying anything.
+        // Built like the themed dialogs; Escape closes it without applying anything.
         Window dialog = new()
         {
+            Title = "Tray temperature view",
             Width = 320,
             SizeToContent = SizeToContent.Height,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            WindowStyle = WindowStyle.None,
-            ResizeMode = ResizeMode.NoResize,
-            AllowsTransparency = true,
-            Background = Brushes.Transparent,
             Owner = this
         };
+        ThemedChrome.MakeBorderless(dialog);
 
         StackPanel panel = new();
-        TextBlock title = new() { Text = "Tray temperature view", FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 12) };
-        title.SetResourceReference(TextBlock.ForegroundProperty, "HdtRedBrush");
-        panel.Children.Add(title);
+        panel.Children.Add(ThemedChrome.CreateTitle(dialog, dialog.Title));
 
         var checkBoxes = new List<(string Key, CheckBox Box)>();
         foreach (var source in GetAvailableTrayTemperatureSources())
@@ -323,21 +318,12 @@ public partial class MainWindow : Window
             panel.Children.Add(box);
         }
 
-        Button okButton = new() { Content = "OK", Width = 110, Height = 32, Margin = new Thickness(0, 16, 0, 0), FontWeight = FontWeights.Bold, Style = (Style)FindResource("GrayButtonStyle") };
-        okButton.SetResourceReference(Control.ForegroundProperty, "HdtTextBrush");
-        okButton.SetResourceReference(Control.BackgroundProperty, "HdtButtonBrush");
+        Button okButton = ThemedChrome.CreateButton("OK");
+        okButton.Margin = new Thickness(0, 16, 0, 0);
         okButton.Click += (_, _) => dialog.DialogResult = true;
         panel.Children.Add(okButton);
 
-        Border shell = new() { Child = panel, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(22) };
-        shell.SetResourceReference(Border.BackgroundProperty, "HdtPanelBrush");
-        shell.SetResourceReference(Border.BorderBrushProperty, "HdtSoftBorderBrush");
-        dialog.Content = shell;
-        dialog.KeyDown += (_, ev) =>
-        {
-            if (ev.Key == Key.Escape)
-                dialog.Close();
-        };
+        dialog.Content = ThemedChrome.CreateShell(panel);
 
         if (dialog.ShowDialog() != true)
             return;

@@ -136,20 +136,12 @@ private void ShowSupportProjectWindow()
             // Marks the request handled so nothing else acts on the same click.
             e.Handled = true;
         }
-        /// <summary>
-        /// The license is long plain text like the other help pages, so it uses the same
-        /// scrolling window.
-        /// </summary>
-        private void ShowLicenseWindow(string title, string content)
-        {
-            ShowHdtInfoWindow(title, content);
-        }
 
         private void License_Click(object sender, RoutedEventArgs e)
         {
        // Verbatim string: doubled quotes come out as single quote marks, and line breaks are kept
        // as written.
-       ShowLicenseWindow("License", @"HDT Lite (Valrara Diagnostic Tool Lite)
+       ShowHdtInfoWindow("License", @"HDT Lite (Valrara Diagnostic Tool Lite)
 
 Copyright © valrara 2026
 
