@@ -1,6 +1,8 @@
 using CpuTool;
 using Xunit;
 
+namespace CpuTool.Tests;
+
 public class CpuStressEngineTests
 {
     [Fact]

@@ -1,6 +1,8 @@
 using CpuTool.Overclock.FanControl;
 using Xunit;
 
+namespace CpuTool.Tests;
+
 // The state file lives under LocalApplicationData, which .NET takes from XDG_DATA_HOME on Linux;
 // the tests point it at a temporary folder. Both tests are in one class, so they never run at
 // the same time and share the variable safely.
