@@ -833,10 +833,8 @@ public partial class MainWindow : Window
 						pumpSensorDetected = true;
 						pumpPercent = boardValueText;
 					}
-					// This case-fan RPM match has no sensor-type check, so a Control sensor with a
-					// matching name can place percent text here. That text would then fail the RPM
-					// parse above on the next tick.
-					if ((caseFanRpm == "0 RPM" || string.IsNullOrWhiteSpace(caseFanRpm)) && (boardSensorName.Contains("system fan") || boardSensorName.Contains("sys fan") || boardSensorName.Contains("chassis fan") || boardSensorName.Contains("cha fan") || boardSensorName.Contains("case fan") || boardSensorName.Contains("fan #2") || boardSensorName.Contains("fan #3") || boardSensorName.Contains("fan #4") || boardSensorName.Contains("fan 2") || boardSensorName.Contains("fan 3") || boardSensorName.Contains("fan 4")))
+					// Only a Fan sensor gives RPM text; the RPM parse above would fail on percent text.
+					if ((caseFanRpm == "0 RPM" || string.IsNullOrWhiteSpace(caseFanRpm)) && boardSensor.SensorType == SensorType.Fan && (boardSensorName.Contains("system fan") || boardSensorName.Contains("sys fan") || boardSensorName.Contains("chassis fan") || boardSensorName.Contains("cha fan") || boardSensorName.Contains("case fan") || boardSensorName.Contains("fan #2") || boardSensorName.Contains("fan #3") || boardSensorName.Contains("fan #4") || boardSensorName.Contains("fan 2") || boardSensorName.Contains("fan 3") || boardSensorName.Contains("fan 4")))
 					{
 						caseFanRpm = boardValueText;
 					}

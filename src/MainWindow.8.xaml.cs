@@ -271,30 +271,6 @@ namespace CpuTool
 
             CloseSidePanelButton.Height = arrowButtonHeight;
             CloseSidePanelButton.Width = arrowButtonWidth;
-
-            ToggleCorePanelButton.Margin =
-                new Thickness(
-                    -18 * scale,
-                    -700 * scale,
-                    -8 * scale,
-                    0
-                );
-
-            ToggleOverclockPanelButton.Margin =
-                new Thickness(
-                    -18 * scale,
-                    -410 * scale,
-                    -8 * scale,
-                    0
-                );
-
-            ToggleStressTestPanelButton.Margin =
-                new Thickness(
-                    -18 * scale,
-                    170 * scale,
-                    -8 * scale,
-                    0
-                );
         }
 
 
