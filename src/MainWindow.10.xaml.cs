@@ -424,50 +424,65 @@ namespace CpuTool
                     break;
 
                 case FanControlMode.Auto:
-                    switch (_activeOverclockGpuVendor)
-                    {
-                        case OverclockGpuVendor.Nvidia:
-                            if (_nvidiaGpuControl == null)
-                            {
-                                return;
-                            }
-
-                            // As in FanAutoCheckBox_Changed, the fan count may not have been read
-                            // yet, and auto mode is requested only when fans exist.
-                            if (_nvidiaGpuControl.FanCount == 0)
-                            {
-                                _nvidiaGpuControl.TryGetFanCount(
-                                    out _,
-                                    out _);
-                            }
-
-                            if (_nvidiaGpuControl.FanCount > 0 &&
-                                !_nvidiaGpuControl.TryRestoreAllFansAuto(
-                                    out string nvidiaAutoMessage))
-                            {
-                                ShowOverclockError(
-                                    "Failed to restore automatic fan control.",
-                                    nvidiaAutoMessage);
-                            }
-                            break;
-
-                        case OverclockGpuVendor.Amd:
-                            if (_amdGpuControl == null || !_amdGpuControl.SupportsFanTuning)
-                            {
-                                return;
-                            }
-
-                            if (!_amdGpuControl.TryRestoreDefaultFanControl(
-                                out string amdAutoMessage))
-                            {
-                                ShowOverclockError(
-                                    "Failed to restore automatic fan control.",
-                                    amdAutoMessage);
-                            }
-                            break;
-                    }
+                    RestoreGpuFanAuto();
                     break;
             }
+        }
+
+        /// <summary>
+        /// Hands the GPU fans back to the driver. False when there is no engine for them, or the
+        /// driver refused and the error has been shown.
+        /// </summary>
+        private bool RestoreGpuFanAuto()
+        {
+            switch (_activeOverclockGpuVendor)
+            {
+                case OverclockGpuVendor.Nvidia:
+                    if (_nvidiaGpuControl == null)
+                    {
+                        return false;
+                    }
+
+                    // The fan count may not have been read yet. It is refreshed here so auto mode
+                    // is requested only when fans exist.
+                    if (_nvidiaGpuControl.FanCount == 0)
+                    {
+                        _nvidiaGpuControl.TryGetFanCount(
+                            out _,
+                            out _);
+                    }
+
+                    if (_nvidiaGpuControl.FanCount > 0 &&
+                        !_nvidiaGpuControl.TryRestoreAllFansAuto(
+                            out string nvidiaAutoMessage))
+                    {
+                        ShowOverclockError(
+                            "Failed to restore automatic fan control.",
+                            nvidiaAutoMessage);
+                        return false;
+                    }
+
+                    return true;
+
+                case OverclockGpuVendor.Amd:
+                    if (_amdGpuControl == null || !_amdGpuControl.SupportsFanTuning)
+                    {
+                        return false;
+                    }
+
+                    if (!_amdGpuControl.TryRestoreDefaultFanControl(
+                        out string amdAutoMessage))
+                    {
+                        ShowOverclockError(
+                            "Failed to restore automatic fan control.",
+                            amdAutoMessage);
+                        return false;
+                    }
+
+                    return true;
+            }
+
+            return true;
         }
 
         private void WakeGpuButton_Click(object sender, RoutedEventArgs e)
@@ -1081,53 +1096,18 @@ namespace CpuTool
             FanSpeedValueText.Text = "Auto";
             UpdateFanControlModeVisuals();
 
-            switch (_activeOverclockGpuVendor)
+            if (!RestoreGpuFanAuto())
             {
-                case OverclockGpuVendor.Nvidia:
-                    if (_nvidiaGpuControl == null)
-                    {
-                        return;
-                    }
+                return;
+            }
 
-                    // The fan count may not have been read yet. It is refreshed here so auto mode
-                    // is requested only when fans exist.
-                    if (_nvidiaGpuControl.FanCount == 0)
-                    {
-                        _nvidiaGpuControl.TryGetFanCount(
-                            out _,
-                            out _);
-                    }
-
-                    if (_nvidiaGpuControl.FanCount > 0 &&
-                        !_nvidiaGpuControl.TryRestoreAllFansAuto(
-                            out string nvidiaAutoMessage))
-                    {
-                        ShowOverclockError(
-                            "Failed to restore automatic fan control.",
-                            nvidiaAutoMessage);
-                        return;
-                    }
-
-                    LoadNvidiaFanValues();
-                    break;
-
-                case OverclockGpuVendor.Amd:
-                    if (_amdGpuControl == null || !_amdGpuControl.SupportsFanTuning)
-                    {
-                        return;
-                    }
-
-                    if (!_amdGpuControl.TryRestoreDefaultFanControl(
-                        out string amdAutoMessage))
-                    {
-                        ShowOverclockError(
-                            "Failed to restore automatic fan control.",
-                            amdAutoMessage);
-                        return;
-                    }
-
-                    LoadAmdFanValues();
-                    break;
+            if (_activeOverclockGpuVendor == OverclockGpuVendor.Nvidia)
+            {
+                LoadNvidiaFanValues();
+            }
+            else if (_activeOverclockGpuVendor == OverclockGpuVendor.Amd)
+            {
+                LoadAmdFanValues();
             }
 
             UpdateFanControlModeVisuals();
