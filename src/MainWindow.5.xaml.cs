@@ -839,30 +839,9 @@ private Brush GetTemperatureBrush(double temp)
 
 /// <summary>
 /// Load uses the temperature steps read as percentages, so 65 % is yellow and anything from 80 %
-/// is red. The themed skins override it in the same way.
+/// is red, and the themed skins override it in the same way.
 /// </summary>
-private Brush GetCoreUsageBrush(double usage)
-{
-    if (IsBlackNoirSkin)
-        return HdtValueBrush;
-
-    if (IsRainbowABCDSkin)
-        return RainbowValueBrush;
-
-    if (IsYellowChameleonSkin)
-        return YellowChameleonValueBrush;
-
-    if (usage < 40)
-        return new SolidColorBrush(Color.FromRgb(0, 184, 0));
-    if (usage < 60)
-        return new SolidColorBrush(Color.FromRgb(201, 247, 52));
-    if (usage < 70)
-        return new SolidColorBrush(Color.FromRgb(247, 244, 52));
-    if (usage < 80)
-        return new SolidColorBrush(Color.FromRgb(247, 172, 52));
-
-    return new SolidColorBrush(Color.FromRgb(255, 0, 0));
-}
+private Brush GetCoreUsageBrush(double usage) => GetTemperatureBrush(usage);
 
         /// <summary>
         /// Power colours step every 50 W up to 200 W, then 300 W. For example, 180 W is orange and
