@@ -266,8 +266,13 @@ namespace CpuTool
                 RefreshBoardFanTemperatureSources(ch);
                 ch.TemperatureSourceCombo.SelectionChanged+=(s,e)=>
                 {
-                    if(ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource selected)
+                    // The per-tick refresh reselects the same source, so only a new key is saved.
+                    if(ch.TemperatureSourceCombo.SelectedItem is BoardFanTemperatureSource selected &&
+                       !selected.Key.Equals(ch.TemperatureSourceKey,StringComparison.OrdinalIgnoreCase))
+                    {
                         ch.TemperatureSourceKey=selected.Key;
+                        SaveBoardFanStates();
+                    }
                 };
             }
 
@@ -372,6 +377,7 @@ namespace CpuTool
                 {
                     ch.DragIndex=-1;
                     dot.ReleaseMouseCapture();
+                    SaveBoardFanStates();
                     e.Handled=true;
                 };
 

@@ -328,12 +328,17 @@ partial class MainWindow
             return item;
         }
 
-        Button CreateButton(string content, RoutedEventHandler click)
+        Button CreateButton(object content, RoutedEventHandler click)
         {
             Button button = new() { Content = content, Margin = new Thickness(2) };
             button.Click += click;
             return button;
         }
+
+        // The side buttons are tall and narrow (AdjustSideButtonsToWindowHeight), so their
+        // labels run upwards.
+        Button CreateSideButton(string label, RoutedEventHandler click) =>
+            CreateButton(new TextBlock { Text = label, LayoutTransform = new RotateTransform(-90) }, click);
 
         // The window draws its own title bar, and Opacity (the Transparency menu) needs a layered
         // window; the skin's HdtWindowBrush is painted by MainBackgroundGrid instead.
@@ -480,10 +485,10 @@ partial class MainWindow
         contentGrid.Children.Add(new ScrollViewer { Content = mainColumn });
 
         StackPanel sidePanelButtons = new();
-        ToggleCorePanelButton = CreateButton("Cores", ToggleCorePanelButton_Click);
-        ToggleOverclockPanelButton = CreateButton("Overclock", ToggleOverclockPanelButton_Click);
-        ToggleFanControlPanelButton = CreateButton("Fans", ToggleFanControlPanelButton_Click);
-        ToggleStressTestPanelButton = CreateButton("Stress test", ToggleStressTestPanelButton_Click);
+        ToggleCorePanelButton = CreateSideButton("Cores", ToggleCorePanelButton_Click);
+        ToggleOverclockPanelButton = CreateSideButton("Overclock", ToggleOverclockPanelButton_Click);
+        ToggleFanControlPanelButton = CreateSideButton("Fans", ToggleFanControlPanelButton_Click);
+        ToggleStressTestPanelButton = CreateSideButton("Stress test", ToggleStressTestPanelButton_Click);
         CloseSidePanelButton = CreateButton("✕", CloseSidePanelButton_Click);
         sidePanelButtons.Children.Add(ToggleCorePanelButton);
         sidePanelButtons.Children.Add(ToggleOverclockPanelButton);

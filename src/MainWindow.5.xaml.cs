@@ -689,6 +689,8 @@ private DateTime detected3DProcessSince = DateTime.MinValue;
             Closing += (_, _) =>
             {
                 _boardFanTimer.Stop();
+                // The board takes its fans back; the saved state restores them at the next start.
+                RestoreBoardFansAuto();
             };
             AdjustWindowToScreen();
             Loaded += (_, _) => AdjustSideButtonsToWindowHeight();

@@ -266,6 +266,9 @@ namespace CpuTool
             ToggleOverclockPanelButton.Height = buttonHeight;
             ToggleOverclockPanelButton.Width = buttonWidth;
 
+            ToggleFanControlPanelButton.Height = buttonHeight;
+            ToggleFanControlPanelButton.Width = buttonWidth;
+
             ToggleStressTestPanelButton.Height = buttonHeight;
             ToggleStressTestPanelButton.Width = buttonWidth;
 

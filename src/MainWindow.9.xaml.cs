@@ -278,11 +278,13 @@ namespace CpuTool
                     if (isIntegrated)
                     {
                         // An integrated GPU with no registry size is shown as using shared system
-                        // memory rather than "Unknown".
+                        // memory rather than "Unknown". Its row has its own key, as the graph tick
+                        // updates "Memory capacity" with the dedicated card's VRAM.
                         AddInfo("Memory capacity",
                             gpuMemorySize == "Unknown"
                                 ? "Shared system memory"
-                                : gpuMemorySize);
+                                : gpuMemorySize,
+                            $"Gpu.{i + 1}.MemoryCapacity");
                     }
                     else
                     {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using CpuTool;
 using Xunit;
 
@@ -11,10 +12,18 @@ public class CpuStressEngineTests
         var engine = new CpuStressEngine();
         try
         {
+            var stopwatch = Stopwatch.StartNew();
+            TimeSpan cpuBefore = Process.GetCurrentProcess().TotalProcessorTime;
             engine.StartStandard(2);
             var first = engine.Workers.ToArray();
             Assert.True(engine.IsRunning);
             Assert.Equal(2, first.Count(w => w.IsAlive));
+
+            // Idle workers would pass the checks above: the two must also take processor time,
+            // here at least a quarter of the elapsed time each.
+            Thread.Sleep(500);
+            double cpuMs = (Process.GetCurrentProcess().TotalProcessorTime - cpuBefore).TotalMilliseconds;
+            Assert.True(cpuMs >= 0.25 * stopwatch.Elapsed.TotalMilliseconds * 2, $"{cpuMs:0} ms of processor time in {stopwatch.ElapsedMilliseconds} ms");
 
             engine.StartExtreme(3);
             Assert.All(first, w => Assert.False(w.IsAlive));

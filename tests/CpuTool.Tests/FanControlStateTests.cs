@@ -1,25 +1,29 @@
+using System.Reflection;
 using CpuTool.Overclock.FanControl;
 using Xunit;
 
 namespace CpuTool.Tests;
 
-// The state file lives under LocalApplicationData, which .NET takes from XDG_DATA_HOME on Linux;
-// the tests point it at a temporary folder. Both tests are in one class, so they never run at
-// the same time and share the variable safely.
+// The tests save to the user's real state file, as no setting moves it on Windows; its bytes are
+// put back afterwards, or the file removed when there was none. Both tests are in one class, so
+// they never run at the same time.
 public sealed class FanControlStateTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
-    private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private readonly string _file = (string)typeof(FanControlState)
+        .GetProperty("FilePath", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+    private readonly byte[]? _previous;
 
     public FanControlStateTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
+        _previous = File.Exists(_file) ? File.ReadAllBytes(_file) : null;
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-        Directory.Delete(_folder, true);
+        if (_previous != null)
+            File.WriteAllBytes(_file, _previous);
+        else
+            File.Delete(_file);
     }
 
     [Fact]
@@ -38,8 +42,7 @@ public sealed class FanControlStateTests : IDisposable
     public void CorruptFileGivesTheDefaults()
     {
         new FanControlState { Mode = "Manual" }.Save();
-        var file = Assert.Single(Directory.GetFiles(_folder, "*.json", SearchOption.AllDirectories));
-        File.WriteAllText(file, "{ not json");
+        File.WriteAllText(_file, "{ not json");
 
         var loaded = FanControlState.Load();
 

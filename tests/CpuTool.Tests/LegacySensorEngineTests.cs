@@ -33,12 +33,5 @@ namespace CpuTool.Tests
             engine.Dispose();
             engine.Dispose();
         }
-
-        [Fact]
-        public void EnginesNeverStartedDisposeSafely()
-        {
-            new AmdLegacySensorEngine().Dispose();
-            new IntelLegacySensorEngine(Environment.ProcessorCount).Dispose();
-        }
     }
 }

@@ -104,13 +104,13 @@ namespace CpuTool.Hardware.IntelLegacy
         }
 
         /// <summary>
-        /// The thermal status MSRs hold the distance below TjMax in bits 16-22, valid only while
-        /// bit 31 is set.
+        /// The thermal status MSRs hold the distance below TjMax in bits 16-22. The per-core one
+        /// is valid only while bit 31 is set; in the package one that bit is reserved and reads 0.
         /// </summary>
         private double? ReadTemperature(WinRing0PciAccess access, uint msr, int logicalProcessor)
         {
             if (!access.TryReadOnLogicalProcessor(msr, logicalProcessor, out uint status, out _) ||
-                (status & 0x8000_0000) == 0)
+                (msr == IA32_THERM_STATUS && (status & 0x8000_0000) == 0))
             {
                 return null;
             }

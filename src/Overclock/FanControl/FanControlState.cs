@@ -14,9 +14,8 @@ namespace CpuTool.Overclock.FanControl
 
         public int[]? CurveSpeeds { get; set; }
 
-        // Beside the board-fan state file (MainWindow.BoardFanStateFilePath). Built on each use
-        // as that one is, so it follows the environment: on Linux the tests move it with
-        // XDG_DATA_HOME.
+        // Beside the board-fan state file (MainWindow.BoardFanStateFilePath), and built on each
+        // use as that one is.
         private static string FilePath =>
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
