@@ -150,6 +150,8 @@ partial class MainWindow
         public void VisitHardware(IHardware hardware)
         {
             hardware.Update();
+            foreach (IHardware subHardware in hardware.SubHardware)
+                VisitHardware(subHardware);
         }
 
         public void VisitSensor(ISensor sensor)

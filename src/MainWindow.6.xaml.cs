@@ -349,9 +349,9 @@ namespace CpuTool
             // Intel Core
             if (name.Contains("I7-9") || name.Contains("I9-7") || name.Contains("I9-9") || name.Contains("I9-10"))
             {
-                // The pattern takes the first 4–5 digits after the letter and dash. For "I7-9800X"
-                // that is 9800, which falls in the 7000–11000 range.
-                var match = Regex.Match(name, @"I[79]-?(\d{4,5})");
+                // Workstation parts carry an X after the model ("I7-9800X", "I9-10980XE"), so
+                // mainstream K and F parts such as 9700K or 10900K fall through to the ranges below.
+                var match = Regex.Match(name, @"I[79]-?(\d{4,5})X");
                 if (match.Success && int.TryParse(match.Groups[1].Value, out int model))
                 {
                     if (model >= 3000 && model < 5000) return "LGA2011";
@@ -364,7 +364,7 @@ namespace CpuTool
             // come first or their models would be caught by these generic ranges. For example,
             // "I9-10980XE" yields 10980, which returns LGA2066 above but would return LGA1200
             // here.
-            var intelMatch = Regex.Match(name, @"I[3579]-?(\d{4,5})");
+            var intelMatch = Regex.Match(name, @"I[3579](?:-|\s+(?:CPU\s+)?)?(\d{3,5})");
             if (intelMatch.Success && int.TryParse(intelMatch.Groups[1].Value, out int intelModel))
             {
                 if (intelModel >= 12000 && intelModel < 15000) return "LGA1700";
@@ -373,10 +373,9 @@ namespace CpuTool
                 if (intelModel >= 6000 && intelModel < 8000) return "LGA1151";
                 if (intelModel >= 4000 && intelModel < 6000) return "LGA1150";
                 if (intelModel >= 2000 && intelModel < 4000) return "LGA1155";
-                // Three-digit models, for example 750, only match here because the pattern accepts
-                // 4–5 digits only when a dash follows the letter. A gap like 1000–1999 returns
-                // nothing.
-                if (intelModel >= 500 && intelModel < 1000) return "LGA1156";
+                // First-generation names put the three-digit model after "CPU" ("I5 CPU 750").
+                // The 900s there are LGA1366 parts, and a gap like 1000–1999 returns nothing.
+                if (intelModel >= 500 && intelModel < 900) return "LGA1156";
             }
 
             // Intel Core 2
@@ -387,8 +386,8 @@ namespace CpuTool
             {
                 // These are plain substring tests on the uppercased name, so a "G3", "G4" and so
                 // on anywhere in the name matches, and order decides ties.
-                if (name.Contains("G3") || name.Contains("G4")) return "LGA1150";
-                if (name.Contains("G5")) return "LGA1151";
+                if (name.Contains("G3")) return "LGA1150";
+                if (name.Contains("G4") || name.Contains("G5")) return "LGA1151";
                 if (name.Contains("G6")) return "LGA1200";
                 if (name.Contains("G7")) return "LGA1700";
             }

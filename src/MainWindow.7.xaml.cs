@@ -370,6 +370,7 @@ public partial class MainWindow : Window
 					if (hardwareItem.HardwareType == HardwareType.Cpu && IsCpuClockSensor(hardwareSensor))
 					{
 						currentCpuClock = hardwareSensor.Value.Value;
+						cpuClockFound = true;
 						if (currentCpuClock > peakCpuClock)
 						{
 							peakCpuClock = currentCpuClock;
@@ -521,6 +522,7 @@ public partial class MainWindow : Window
 					{
 						double highestCoreClock = amdCpuDetectionResult.HighestCoreClock.Value;
 						currentCpuClock = highestCoreClock;
+						cpuClockFound = true;
 						peakCpuClock = Math.Max(peakCpuClock, highestCoreClock);
 						maxCpuClock = Math.Max(maxCpuClock, highestCoreClock);
 					}
@@ -662,6 +664,7 @@ public partial class MainWindow : Window
 						{
 							double intelClock = intelValue.Value;
 							currentCpuClock = intelClock;
+							cpuClockFound = true;
 							peakCpuClock = Math.Max(peakCpuClock, intelClock);
 							maxCpuClock = Math.Max(maxCpuClock, intelClock);
 						}
@@ -712,8 +715,8 @@ public partial class MainWindow : Window
 			AddSensor(cpuSection, "Core Max", string.IsNullOrWhiteSpace(coreMaxText) ? "0 °C" : coreMaxText, $"{UpdateMaxValue("Core Max", maxValue):0} °C", GetTemperatureBrush(maxValue));
 			AddSensor(cpuSection, "CPU Power", string.IsNullOrWhiteSpace(cpuPowerText) ? "0.0 W" : cpuPowerText, $"{UpdateMaxValue("CPU Power", cpuPowerValue):0.0} W", GetPowerBrush(cpuPowerValue));
 			AddSensor(cpuSection, "CPU Usage", string.IsNullOrWhiteSpace(cpuLoadText) ? "0 %" : cpuLoadText, $"{UpdateMaxValue("CPU Usage", cpuSensorLoad):0} %", GetCoreUsageBrush(cpuSensorLoad));
-			// The CPU Clock row needs cpuClockFound, which only the AMD fallbacks set. Library
-			// clock sensors update currentCpuClock but do not make this row appear.
+			// The CPU Clock row needs cpuClockFound, which every path that sets currentCpuClock
+			// sets: library clock sensors, AMD detection and the AMD and Intel fallbacks.
 			if (cpuClockFound && currentCpuClock > 0.0)
 			{
 				AddSensor(cpuSection, "CPU Clock", $"{currentCpuClock:0} MHz", $"{UpdateMaxValue("CPU Clock", currentCpuClock):0} MHz", InfoBrush);
@@ -742,8 +745,8 @@ public partial class MainWindow : Window
 			}
 			foreach (IHardware sub in hardwareItem.SubHardware)
 			{
-				// Sub-hardware, such as the Super I/O chip under a motherboard, is updated here
-				// because only its parent was refreshed earlier.
+				// Sub-hardware, such as the Super I/O chip under a motherboard, was refreshed with
+				// its parent at the start of the tick and is updated once more before it is read.
 				sub.Update();
 				ISensor[] subSensors = sub.Sensors;
 				foreach (ISensor boardSensor in subSensors)

@@ -309,7 +309,9 @@ namespace CpuTool
                 // shown with no decimals. For example, a maximum of 37.6 shows as "38".
                 double maxValue = UpdateGpuInfoMax(name, ParseValue(value));
                 info.maxControl.Text = $"{maxValue:0}";
-                info.maxControl.Foreground = Brushes.Gray;
+                // Special skins keep the max colour chosen when the row was created.
+                if (!IsBlackNoirSkin && !IsRainbowABCDSkin && !IsYellowChameleonSkin)
+                    info.maxControl.Foreground = Brushes.Gray;
             }
             else
             {

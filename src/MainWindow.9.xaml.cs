@@ -313,12 +313,13 @@ namespace CpuTool
 
                     string resolutionDisplay = "Unknown";
                     // Any failure to convert the current mode values leaves the display as
-                    // "Unknown" without aborting the GPU section.
+                    // "Unknown" without aborting the GPU section. A controller with no active
+                    // display reports null, which fails the unboxing.
                     try
                     {
-                        int width = Convert.ToInt32(gpu["CurrentHorizontalResolution"]);
-                        int height = Convert.ToInt32(gpu["CurrentVerticalResolution"]);
-                        int refreshRate = Convert.ToInt32(gpu["CurrentRefreshRate"]);
+                        int width = Convert.ToInt32((uint)gpu["CurrentHorizontalResolution"]);
+                        int height = Convert.ToInt32((uint)gpu["CurrentVerticalResolution"]);
+                        int refreshRate = Convert.ToInt32((uint)gpu["CurrentRefreshRate"]);
                         resolutionDisplay = $"{width}x{height}@{refreshRate}Hz";
                     }
                     catch { }

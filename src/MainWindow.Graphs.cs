@@ -812,6 +812,7 @@ line.Points.Add(new Point(x, y));
             // Restores the window to Normal before activating it, since after a plain minimise
             // Show alone would leave it minimised.
             WindowState = WindowState.Normal;
+            ShowInTaskbar = true;
             Activate();
         }
 

@@ -607,7 +607,8 @@ namespace CpuTool
             }
 
             // The curve checkbox wins over the auto checkbox. When both are clear the mode becomes
-            // Manual, and the current slider speed is sent to the fans right away.
+            // Manual, and the current slider speed is sent to the fans right away. Auto hands the
+            // fans back to the driver.
             if (FanCurveCheckBox.IsChecked == true)
             {
                 _updatingFanControlMode = true;
@@ -620,6 +621,7 @@ namespace CpuTool
             else if (FanAutoCheckBox.IsChecked == true)
             {
                 _fanControlMode = FanControlMode.Auto;
+                RestoreGpuFanAuto();
             }
             else
             {

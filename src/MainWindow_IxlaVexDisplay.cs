@@ -518,11 +518,10 @@ namespace CpuTool
                 TextAlignment = TextAlignment.Right
             };
 
-            // The arrow is set from the current flag before the flag is reset to false below, so
-            // after a rebuild the header can show ▼ while the rows start collapsed.
+            // The flag is reset to false below, so a rebuilt header starts on the collapsed arrow.
             if (title == "Other / Unknown Sensors")
             {
-                maxHeader.Text = otherUnknownSensorsExpanded ? "MAX ▼" : "MAX ▶";
+                maxHeader.Text = "MAX ▶";
             }
 
             Grid.SetColumn(sectionIcon, 0);
@@ -815,12 +814,18 @@ namespace CpuTool
                             .Trim(),
                     out maxNumber);
 
-                // The update path checks only the Black Noir skin, while a new row also checks the
-                // Rainbow and Yellow Chameleon skins, so under those two skins the peak colour
-                // changes from the skin brush to the level brush after the first refresh.
+                // The skin checks match a new row's, so the peak keeps the skin brush on refresh.
                 if (IsBlackNoirSkin)
                 {
                     sensorValues[key].Item2.Foreground = BlackNoirMaxBrush;
+                }
+                else if (IsRainbowABCDSkin)
+                {
+                    sensorValues[key].Item2.Foreground = RainbowMaxBrush;
+                }
+                else if (IsYellowChameleonSkin)
+                {
+                    sensorValues[key].Item2.Foreground = YellowChameleonMaxBrush;
                 }
                 else if (maxValue.Contains("°C"))
                 {

@@ -43,12 +43,11 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
             // grows until the next Initialize.
             _errors.Clear();
 
-            // State is reset before the checks, so a rejected call leaves the provider unavailable
-            // instead of keeping the previous processor and module.
-            _cpuInfo = null;
-            _pawnModule = null;
+            // State is reset before the checks, closing the previous module and WinRing0 access,
+            // so a rejected call leaves the provider unavailable instead of keeping the previous
+            // processor and module.
+            Dispose();
             _tscMultiplier = null;
-            IsAvailable = false;
 
             if (!cpuInfo.IsAmd)
             {
@@ -71,7 +70,8 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
 
                 // Only Family 10h opens WinRing0 and looks for the device at 18h function 3. If
                 // that device is not found, _miscControlDevice stays null and temperature falls
-                // back to the module read.
+                // back to the module read. Without the driver the access is dropped, so clocks and
+                // voltages take the module path as well.
                 if (cpuInfo.Family == 0x10)
                 {
                     _pciAccess = new WinRing0PciAccess();
@@ -81,6 +81,10 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                         PciDeviceEnumerator devices = new PciDeviceEnumerator(_pciReader);
                         if (devices.TryFindAmdDevice(0x18, 3, out PciDeviceInfo deviceInfo))
                             _miscControlDevice = deviceInfo;
+                    }
+                    else
+                    {
+                        _pciAccess = null;
                     }
                 }
 
@@ -113,9 +117,9 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                     $"[K10-DIAG] SVI2={_isSvi2}, " +
                     $"SMU temperature path={_hasSmuTemperatureRegister}");
 
-                // Family 10h computes clocks from a fixed 100 MHz reference, so only the other
-                // families need the TSC-based multiplier.
-                if (cpuInfo.Family != 0x10)
+                // Family 10h with WinRing0 computes clocks from a fixed 100 MHz reference, so only
+                // the module path needs the TSC-based multiplier.
+                if (cpuInfo.Family != 0x10 || _pciAccess == null)
                 {
                     TryInitializeTscMultiplier();
                 }
