@@ -746,8 +746,7 @@ public partial class MainWindow : Window
 			foreach (IHardware sub in hardwareItem.SubHardware)
 			{
 				// Sub-hardware, such as the Super I/O chip under a motherboard, was refreshed with
-				// its parent at the start of the tick and is updated once more before it is read.
-				sub.Update();
+				// its parent by RefreshAllHardware at the start of the tick.
 				ISensor[] subSensors = sub.Sensors;
 				foreach (ISensor boardSensor in subSensors)
 				{
