@@ -14,7 +14,7 @@ namespace CpuTool.Hardware.IntelLegacy
 
         /// <summary>
         /// Entry k covers logical processors 2k and 2k+1, the pair the dashboard shows against
-        /// core k (MainWindow.9.xaml.cs), which are the two threads of one core under
+        /// core k (MainWindow.SystemInfo.cs), which are the two threads of one core under
         /// hyper-threading.
         /// </summary>
         public List<double?> PhysicalCoreTemperaturesC { get; } = new List<double?>();
