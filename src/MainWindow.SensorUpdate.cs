@@ -33,7 +33,7 @@ public partial class MainWindow : Window
 		ClearSection(voltageSection);
 		string cpuLoadText = "";
 		double packageTempValue = 0.0;
-		double maxValue = 0.0;
+		double coreMaxValue = 0.0;
 		string coreMaxText = "";
 		string busClockText = "";
 		double cpuPowerValue = 0.0;
@@ -42,19 +42,18 @@ public partial class MainWindow : Window
 		string pCoreVoltageText = "";
 		string eCoreVoltageText = "";
 		string nbVoltageText = "";
-		string cpuSaTime = "";
+		string cacheClockText = "";
 		string pCoreClockText = "";
-		// Despite its name, this holds the formatted CPU current text, such as "12.3 A", and is
-		// shown as "VR Out".
-		string hardwareType = "";
+		// The formatted CPU current text, such as "12.3 A", is shown as "VR Out".
+		string cpuCurrentText = "";
 		bool cpuClockFound = false;
 		bool pCoreClockFound = false;
 		bool eCoreClockFound = false;
 		bool motherboardTempFound = false;
 		string eCoreClockText = "";
-		string a12Voltage = "";
-		string a5Voltage = "";
-		string raVoltage = "";
+		string plus12Voltage = "";
+		string plus5Voltage = "";
+		string ramVoltage = "";
 		string saVoltage = "";
 		// The motherboard fallbacks run before the library scan so that the fan and pump strings
 		// already hold usable text when they are parsed further down.
@@ -68,8 +67,8 @@ public partial class MainWindow : Window
 			IHardware[] hardware = computer.Hardware;
 			foreach (IHardware root in hardware)
 			{
-				IHardware[] array = EnumerateHardwareRecursive(root).ToArray();
-				foreach (IHardware fanHardware in array)
+				IHardware[] hardwareTree = EnumerateHardwareRecursive(root).ToArray();
+				foreach (IHardware fanHardware in hardwareTree)
 				{
 					ISensor[] sensors = fanHardware.Sensors;
 					foreach (ISensor fanSensor in sensors)
@@ -417,10 +416,10 @@ public partial class MainWindow : Window
 					if (IsCpuCoreMaxTempSensor(hardwareSensor))
 					{
 						coreMaxText = $"{hardwareSensor.Value.Value:0} °C";
-						maxValue = hardwareSensor.Value.Value;
+						coreMaxValue = hardwareSensor.Value.Value;
 						if (packageTempValue <= 0.0)
 						{
-							overlayCpuTempValue = maxValue;
+							overlayCpuTempValue = coreMaxValue;
 							packageTempText = coreMaxText;
 						}
 					}
@@ -451,7 +450,7 @@ public partial class MainWindow : Window
 						}
 						else if (IsCacheClockSensor(hardwareSensor))
 						{
-							cpuSaTime = formattedValue;
+							cacheClockText = formattedValue;
 						}
 						else if (IsCpuClockSensor(hardwareSensor))
 						{
@@ -479,7 +478,7 @@ public partial class MainWindow : Window
 					}
 					if (IsCpuCurrentSensor(hardwareSensor))
 					{
-						hardwareType = formattedValue;
+						cpuCurrentText = formattedValue;
 					}
 				}
 			}
@@ -499,8 +498,8 @@ public partial class MainWindow : Window
 					}
 					if (amdCpuDetectionResult.CoreMaxTemperature.HasValue)
 					{
-						maxValue = amdCpuDetectionResult.CoreMaxTemperature.Value;
-						coreMaxText = $"{maxValue:0} °C";
+						coreMaxValue = amdCpuDetectionResult.CoreMaxTemperature.Value;
+						coreMaxText = $"{coreMaxValue:0} °C";
 					}
 					if (amdCpuDetectionResult.PackagePower.HasValue)
 					{
@@ -530,13 +529,13 @@ public partial class MainWindow : Window
 					{
 						busClockText = $"{amdCpuDetectionResult.BusClock.Value:0.0} MHz";
 					}
-					if (string.IsNullOrWhiteSpace(cpuSaTime) && amdCpuDetectionResult.CacheClock.HasValue)
+					if (string.IsNullOrWhiteSpace(cacheClockText) && amdCpuDetectionResult.CacheClock.HasValue)
 					{
-						cpuSaTime = $"{amdCpuDetectionResult.CacheClock.Value:0} MHz";
+						cacheClockText = $"{amdCpuDetectionResult.CacheClock.Value:0} MHz";
 					}
-					if (string.IsNullOrWhiteSpace(hardwareType) && amdCpuDetectionResult.CpuCurrent.HasValue)
+					if (string.IsNullOrWhiteSpace(cpuCurrentText) && amdCpuDetectionResult.CpuCurrent.HasValue)
 					{
-						hardwareType = $"{amdCpuDetectionResult.CpuCurrent.Value:0.0} A";
+						cpuCurrentText = $"{amdCpuDetectionResult.CpuCurrent.Value:0.0} A";
 					}
 				}
 			}
@@ -556,7 +555,7 @@ public partial class MainWindow : Window
 						packageTempText = $"{packageTempValue:0} °C";
 						overlayCpuTempValue = packageTempValue;
 					}
-					if (maxValue <= 0.0)
+					if (coreMaxValue <= 0.0)
 					{
 						double? amdCoreMax = amdCpuSnapshot.CcdMaxTemperatureC;
 						// Without a CCD maximum, the hottest non-null core temperature is used.
@@ -569,8 +568,8 @@ public partial class MainWindow : Window
 						}
 						if (amdCoreMax.HasValue && amdCoreMax.Value > 0.0)
 						{
-							maxValue = amdCoreMax.Value;
-							coreMaxText = $"{maxValue:0} °C";
+							coreMaxValue = amdCoreMax.Value;
+							coreMaxText = $"{coreMaxValue:0} °C";
 						}
 					}
 					if (cpuPowerValue <= 0.0)
@@ -638,13 +637,13 @@ public partial class MainWindow : Window
 							overlayCpuTempValue = packageTempValue;
 						}
 					}
-					if (maxValue <= 0.0)
+					if (coreMaxValue <= 0.0)
 					{
 						intelValue = intelLegacyFallbackSnapshot.CoreMaxTemperatureC;
 						if (intelValue.HasValue)
 						{
-							maxValue = intelValue.Value;
-							coreMaxText = $"{maxValue:0} °C";
+							coreMaxValue = intelValue.Value;
+							coreMaxText = $"{coreMaxValue:0} °C";
 						}
 					}
 					if (cpuPowerValue <= 0.0)
@@ -712,7 +711,7 @@ public partial class MainWindow : Window
 				packageTemp = (float)packageTempValue;
 			}
 			AddSensor(cpuSection, "Package Temp", string.IsNullOrWhiteSpace(packageTempText) ? "0 °C" : packageTempText, $"{UpdateMaxValue("Package Temp", packageTempValue):0} °C", GetTemperatureBrush(packageTempValue));
-			AddSensor(cpuSection, "Core Max", string.IsNullOrWhiteSpace(coreMaxText) ? "0 °C" : coreMaxText, $"{UpdateMaxValue("Core Max", maxValue):0} °C", GetTemperatureBrush(maxValue));
+			AddSensor(cpuSection, "Core Max", string.IsNullOrWhiteSpace(coreMaxText) ? "0 °C" : coreMaxText, $"{UpdateMaxValue("Core Max", coreMaxValue):0} °C", GetTemperatureBrush(coreMaxValue));
 			AddSensor(cpuSection, "CPU Power", string.IsNullOrWhiteSpace(cpuPowerText) ? "0.0 W" : cpuPowerText, $"{UpdateMaxValue("CPU Power", cpuPowerValue):0.0} W", GetPowerBrush(cpuPowerValue));
 			AddSensor(cpuSection, "CPU Usage", string.IsNullOrWhiteSpace(cpuLoadText) ? "0 %" : cpuLoadText, $"{UpdateMaxValue("CPU Usage", cpuSensorLoad):0} %", GetCoreUsageBrush(cpuSensorLoad));
 			// The CPU Clock row needs cpuClockFound, which every path that sets currentCpuClock
@@ -727,13 +726,13 @@ public partial class MainWindow : Window
 				// the exact " MHz" or " A" suffix they were formatted with.
 				AddSensor(cpuSection, "Bus Speed", busClockText, $"{UpdateMaxValue("Bus Speed", double.Parse(busClockText.Replace(" MHz", ""))):0.0} MHz", InfoBrush);
 			}
-			if (!string.IsNullOrWhiteSpace(hardwareType))
+			if (!string.IsNullOrWhiteSpace(cpuCurrentText))
 			{
-				AddSensor(cpuSection, "VR Out", hardwareType, $"{UpdateMaxValue("VR Out", double.Parse(hardwareType.Replace(" A", ""))):0.0} A", InfoBrush);
+				AddSensor(cpuSection, "VR Out", cpuCurrentText, $"{UpdateMaxValue("VR Out", double.Parse(cpuCurrentText.Replace(" A", ""))):0.0} A", InfoBrush);
 			}
-			if (!string.IsNullOrWhiteSpace(cpuSaTime))
+			if (!string.IsNullOrWhiteSpace(cacheClockText))
 			{
-				AddSensor(cpuSection, "LLC Clock", cpuSaTime, $"{UpdateMaxValue("LLC Clock", double.Parse(cpuSaTime.Replace(" MHz", ""))):0} MHz", InfoBrush);
+				AddSensor(cpuSection, "LLC Clock", cacheClockText, $"{UpdateMaxValue("LLC Clock", double.Parse(cacheClockText.Replace(" MHz", ""))):0} MHz", InfoBrush);
 			}
 			if (pCoreClockFound)
 			{
@@ -890,15 +889,15 @@ public partial class MainWindow : Window
 					// rail because of the else-if chain.
 					if (IsPlus12VoltageSensor(boardSensor))
 					{
-						a12Voltage = boardValueText;
+						plus12Voltage = boardValueText;
 					}
 					else if (IsPlus5VoltageSensor(boardSensor))
 					{
-						a5Voltage = boardValueText;
+						plus5Voltage = boardValueText;
 					}
 					else if (IsRamVoltageSensor(boardSensor))
 					{
-						raVoltage = boardValueText;
+						ramVoltage = boardValueText;
 					}
 					else if (IsSaVoltageSensor(boardSensor))
 					{
@@ -915,7 +914,7 @@ public partial class MainWindow : Window
 		}
 		// The voltage fallback receives the rail strings by reference, so it can fill whichever
 		// ones are still empty.
-		TryReadMotherboardVoltageFallback(ref a12Voltage, ref a5Voltage, ref raVoltage, ref saVoltage);
+		TryReadMotherboardVoltageFallback(ref plus12Voltage, ref plus5Voltage, ref ramVoltage, ref saVoltage);
 		// Empty voltages become "0 V" so that the double.Parse calls below always receive a
 		// number.
 		if (string.IsNullOrWhiteSpace(cpuVoltageText))
@@ -930,17 +929,17 @@ public partial class MainWindow : Window
 		{
 			gpuVoltage = "0 V";
 		}
-		if (string.IsNullOrWhiteSpace(a12Voltage))
+		if (string.IsNullOrWhiteSpace(plus12Voltage))
 		{
-			a12Voltage = "0 V";
+			plus12Voltage = "0 V";
 		}
-		if (string.IsNullOrWhiteSpace(a5Voltage))
+		if (string.IsNullOrWhiteSpace(plus5Voltage))
 		{
-			a5Voltage = "0 V";
+			plus5Voltage = "0 V";
 		}
-		if (string.IsNullOrWhiteSpace(raVoltage))
+		if (string.IsNullOrWhiteSpace(ramVoltage))
 		{
-			raVoltage = "0 V";
+			ramVoltage = "0 V";
 		}
 		if (string.IsNullOrWhiteSpace(saVoltage))
 		{
@@ -963,11 +962,11 @@ public partial class MainWindow : Window
 		// shows "N/A".
 		double.TryParse(gpuVoltage.Replace(" V", ""), out gpuVoltageValue);
 		AddSensor(voltageSection, "GPU Voltage", gpuVoltage, (gpuVoltageValue > 0.0) ? $"{UpdateMaxValue("GPU Voltage", gpuVoltageValue):0.000} V" : "N/A", InfoBrush);
-		double plus12Value = double.Parse(a12Voltage.Replace(" V", ""));
-		AddSensor(voltageSection, "+12V", a12Voltage, $"{UpdateMaxValue("+12V", plus12Value):0.000} V", GetPlus12VoltageBrush(plus12Value));
-		double plus5Value = double.Parse(a5Voltage.Replace(" V", ""));
-		AddSensor(voltageSection, "+5V", a5Voltage, $"{UpdateMaxValue("+5V", plus5Value):0.000} V", GetPlus5VoltageBrush(plus5Value));
-		AddSensor(voltageSection, "RAM Voltage", raVoltage, $"{UpdateMaxValue("RAM Voltage", double.Parse(raVoltage.Replace(" V", ""))):0.000} V", InfoBrush);
+		double plus12Value = double.Parse(plus12Voltage.Replace(" V", ""));
+		AddSensor(voltageSection, "+12V", plus12Voltage, $"{UpdateMaxValue("+12V", plus12Value):0.000} V", GetPlus12VoltageBrush(plus12Value));
+		double plus5Value = double.Parse(plus5Voltage.Replace(" V", ""));
+		AddSensor(voltageSection, "+5V", plus5Voltage, $"{UpdateMaxValue("+5V", plus5Value):0.000} V", GetPlus5VoltageBrush(plus5Value));
+		AddSensor(voltageSection, "RAM Voltage", ramVoltage, $"{UpdateMaxValue("RAM Voltage", double.Parse(ramVoltage.Replace(" V", ""))):0.000} V", InfoBrush);
 		AddSensor(voltageSection, "SA Voltage", saVoltage, $"{UpdateMaxValue("SA Voltage", double.Parse(saVoltage.Replace(" V", ""))):0.000} V", InfoBrush);
 		AddExtendedLibreSensorReadouts();
 		UpdateInfoValue("GPU Load", gpuLoad, GetCoreUsageBrush(gpuLoadValue));
