@@ -64,27 +64,24 @@ public partial class MainWindow : Window
 		// set earlier is never overwritten.
 		if ((cpuFanRpm == "0 RPM" || string.IsNullOrWhiteSpace(cpuFanRpm)) && computer != null)
 		{
-			IHardware[] hardware = computer.Hardware;
-			foreach (IHardware root in hardware)
+			foreach (IHardware root in computer.Hardware)
 			{
 				IHardware[] hardwareTree = EnumerateHardwareRecursive(root).ToArray();
 				foreach (IHardware fanHardware in hardwareTree)
 				{
-					ISensor[] sensors = fanHardware.Sensors;
-					foreach (ISensor fanSensor in sensors)
+					foreach (ISensor fanSensor in fanHardware.Sensors)
 					{
 						if (!IsLaptopCpuFanFallbackSensor(fanSensor))
 						{
 							continue;
 						}
-						float? fanValue = fanSensor.Value;
-						double valueOrDefault = fanValue.GetValueOrDefault();
+						double rpm = fanSensor.Value.GetValueOrDefault();
 						// Readings at or below 0 or above 20000 RPM are treated as bogus and
 						// skipped. A null Value becomes 0 and is skipped the same way.
-						if (!(valueOrDefault <= 0.0) && !(valueOrDefault > 20000.0))
+						if (!(rpm <= 0.0) && !(rpm > 20000.0))
 						{
-							cpuFanRpm = $"{valueOrDefault:0} RPM";
-							overlayCpuFanValue = valueOrDefault;
+							cpuFanRpm = $"{rpm:0} RPM";
+							overlayCpuFanValue = rpm;
 							break;
 						}
 					}
@@ -179,13 +176,11 @@ public partial class MainWindow : Window
 		}
 		// Every per-hardware step below, including the CPU rows and the motherboard scan, runs
 		// inside this loop. CPU rows are therefore re-added once per top-level hardware item.
-		IHardware[] allHardware = computer.Hardware;
-		foreach (IHardware hardwareItem in allHardware)
+		foreach (IHardware hardwareItem in computer.Hardware)
 		{
 			foreach (IHardware item in EnumerateHardwareRecursive(hardwareItem))
 			{
-				ISensor[] sensors = item.Sensors;
-				foreach (ISensor itemSensor in sensors)
+				foreach (ISensor itemSensor in item.Sensors)
 				{
 					AddOtherSensorIfUseful(item, itemSensor);
 				}
@@ -688,8 +683,7 @@ public partial class MainWindow : Window
 			// first CPU that yields a positive reading.
 			if ((packageTempValue <= 0.0 || double.IsNaN(packageTempValue)) && computer != null)
 			{
-				IHardware[] cpuCandidates = computer.Hardware;
-				foreach (IHardware cpuHardware in cpuCandidates)
+				foreach (IHardware cpuHardware in computer.Hardware)
 				{
 					if (cpuHardware.HardwareType != HardwareType.Cpu)
 					{
@@ -746,8 +740,7 @@ public partial class MainWindow : Window
 			{
 				// Sub-hardware, such as the Super I/O chip under a motherboard, was refreshed with
 				// its parent by RefreshAllHardware at the start of the tick.
-				ISensor[] subSensors = sub.Sensors;
-				foreach (ISensor boardSensor in subSensors)
+				foreach (ISensor boardSensor in sub.Sensors)
 				{
 					if (!boardSensor.Value.HasValue)
 					{
