@@ -127,8 +127,7 @@ public partial class MainWindow : Window
 		{
 			// Temperature preference is package, then Tdie, then Tctl. Only a positive value
 			// replaces the default of 0.
-			float? snapshotValue = amdLegacyFallbackSnapshot.PackageTemperatureC ?? amdLegacyFallbackSnapshot.TdieTemperatureC ?? amdLegacyFallbackSnapshot.TctlTemperatureC;
-			double? legacyTemp = snapshotValue;
+			double? legacyTemp = amdLegacyFallbackSnapshot.PackageTemperatureC ?? amdLegacyFallbackSnapshot.TdieTemperatureC ?? amdLegacyFallbackSnapshot.TctlTemperatureC;
 			if (legacyTemp.HasValue && legacyTemp.Value > 0.0)
 			{
 				packageTempValue = legacyTemp.Value;
@@ -137,8 +136,7 @@ public partial class MainWindow : Window
 			}
 			// Clock preference is peak, then average core, then effective. cpuClockFound is set
 			// here so the "CPU Clock" row can appear without any library CPU.
-			snapshotValue = amdLegacyFallbackSnapshot.PeakClockMHz ?? amdLegacyFallbackSnapshot.AverageCoreClockMHz ?? amdLegacyFallbackSnapshot.EffectiveClockMHz;
-			double? legacyClock = snapshotValue;
+			double? legacyClock = amdLegacyFallbackSnapshot.PeakClockMHz ?? amdLegacyFallbackSnapshot.AverageCoreClockMHz ?? amdLegacyFallbackSnapshot.EffectiveClockMHz;
 			if (legacyClock.HasValue && legacyClock.Value > 0.0)
 			{
 				currentCpuClock = legacyClock.Value;
@@ -146,13 +144,12 @@ public partial class MainWindow : Window
 				maxCpuClock = Math.Max(maxCpuClock, legacyClock.Value);
 				peakCpuClock = Math.Max(peakCpuClock, legacyClock.Value);
 			}
-			snapshotValue = amdLegacyFallbackSnapshot.CoreVoltageV ?? amdLegacyFallbackSnapshot.CoreVidV;
-			double? legacyVoltage = snapshotValue;
+			double? legacyVoltage = amdLegacyFallbackSnapshot.CoreVoltageV ?? amdLegacyFallbackSnapshot.CoreVidV;
 			if (legacyVoltage.HasValue && legacyVoltage.Value > 0.0)
 			{
 				cpuVoltageText = $"{legacyVoltage.Value:0.000} V";
 			}
-			snapshotValue = amdLegacyFallbackSnapshot.BusClockMHz;
+			float? snapshotValue = amdLegacyFallbackSnapshot.BusClockMHz;
 			if (snapshotValue.HasValue && snapshotValue.Value > 0f)
 			{
 				busClockText = $"{snapshotValue.Value:0.0} MHz";
