@@ -117,7 +117,7 @@ public partial class MainWindow : Window
 		AddSensor(coolingSection, "Case Fan RPM", caseFanRpm, $"{UpdateMaxValue("Case Fan RPM", double.Parse(caseFanRpm.Replace(" RPM", ""))):0} RPM", InfoBrush);
 		// When the library exposes no CPU at all, the AMD legacy snapshot is loaded
 		// unconditionally and serves as the only CPU source for this tick.
-		bool hasCpuHardware = computer.Hardware.Any((IHardware h) => h.HardwareType == HardwareType.Cpu);
+		bool hasCpuHardware = computer.Hardware.Any(h => h.HardwareType == HardwareType.Cpu);
 		AmdCpuSensorSnapshot amdLegacyFallbackSnapshot = null;
 		if (!hasCpuHardware)
 		{
@@ -555,7 +555,7 @@ public partial class MainWindow : Window
 						// the positive check below.
 						if (!amdCoreMax.HasValue && amdCpuSnapshot.CoreTemperaturesC != null && amdCpuSnapshot.CoreTemperaturesC.Count > 0)
 						{
-							amdCoreMax = amdCpuSnapshot.CoreTemperaturesC.Where((float? x) => x.HasValue).Select((float? x) => x.Value).DefaultIfEmpty(0f)
+							amdCoreMax = amdCpuSnapshot.CoreTemperaturesC.Where(x => x.HasValue).Select(x => x.Value).DefaultIfEmpty(0f)
 								.Max();
 						}
 						if (amdCoreMax.HasValue && amdCoreMax.Value > 0.0)
