@@ -72,16 +72,16 @@ namespace CpuTool
                             hw.Update();
                             foreach (var sensor in hw.Sensors)
                             {
-                                string n = sensor.Name;
-                                if (n.StartsWith("P-Core #"))
+                                string sensorName = sensor.Name;
+                                if (sensorName.StartsWith("P-Core #"))
                                 {
-                                    if (int.TryParse(n.Replace("P-Core #", ""), out int num))
-                                        pCoreCount = Math.Max(pCoreCount, num);
+                                    if (int.TryParse(sensorName.Replace("P-Core #", ""), out int coreNumber))
+                                        pCoreCount = Math.Max(pCoreCount, coreNumber);
                                 }
-                                else if (n.StartsWith("E-Core #"))
+                                else if (sensorName.StartsWith("E-Core #"))
                                 {
-                                    if (int.TryParse(n.Replace("E-Core #", ""), out int num))
-                                        eCoreCount = Math.Max(eCoreCount, num);
+                                    if (int.TryParse(sensorName.Replace("E-Core #", ""), out int coreNumber))
+                                        eCoreCount = Math.Max(eCoreCount, coreNumber);
                                 }
                             }
                         }
@@ -237,11 +237,11 @@ namespace CpuTool
                 // Dedicated GPUs are listed before integrated ones. The second sort key keeps WMI
                 // order within each group, so numbering stays the same between runs.
                 var sortedGpus = gpusFound
-                    .Select((obj, originalIndex) => new
+                    .Select((gpu, originalIndex) => new
                     {
-                        Obj = obj,
+                        Gpu = gpu,
                         OriginalIndex = originalIndex,
-                        Name = obj["Name"]?.ToString() ?? "Unknown GPU"
+                        Name = gpu["Name"]?.ToString() ?? "Unknown GPU"
                     })
                     .OrderBy(item => IsIntegratedGpuName(item.Name) ? 1 : 0)
                     .ThenBy(item => item.OriginalIndex)
@@ -249,7 +249,7 @@ namespace CpuTool
 
                 for (int i = 0; i < sortedGpus.Count; i++)
                 {
-                    var gpu = sortedGpus[i].Obj;
+                    var gpu = sortedGpus[i].Gpu;
                     string gpuName = sortedGpus[i].Name;
                     bool isIntegrated = IsIntegratedGpuName(gpuName);
 
