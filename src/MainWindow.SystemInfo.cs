@@ -303,13 +303,13 @@ namespace CpuTool
                     string driverVersion = gpu["DriverVersion"]?.ToString() ?? "Unknown";
                     string driverDate = gpu["DriverDate"]?.ToString();
 
-                    string driverYear = "Unknown";
+                    string formattedDriverDate = "Unknown";
                     // DriverDate uses the same yyyyMMdd-prefixed CIM format as the BIOS date.
                     if (!string.IsNullOrWhiteSpace(driverDate) && driverDate.Length >= 8)
                     {
-                        driverYear = $"{driverDate.Substring(0, 4)}-{driverDate.Substring(4, 2)}-{driverDate.Substring(6, 2)}";
+                        formattedDriverDate = $"{driverDate.Substring(0, 4)}-{driverDate.Substring(4, 2)}-{driverDate.Substring(6, 2)}";
                     }
-                    AddInfo("Driver", $"{driverVersion} ({driverYear})");
+                    AddInfo("Driver", $"{driverVersion} ({formattedDriverDate})");
 
                     string resolutionDisplay = "Unknown";
                     // Any failure to convert the current mode values leaves the display as
@@ -394,22 +394,22 @@ namespace CpuTool
                                  : effectiveSpeed >= 800 ? "DDR3"
                                  : "Unknown";
 
-                double totalBytes = 0;
-                double freeBytes = 0;
+                double visibleTotalKB = 0;
+                double freeKB = 0;
                 using (var osSearcher = new ManagementObjectSearcher(
                     "SELECT TotalVisibleMemorySize, FreePhysicalMemory FROM Win32_OperatingSystem"))
                 {
                     foreach (ManagementObject os in osSearcher.Get())
                     {
-                        totalBytes = Convert.ToDouble(os["TotalVisibleMemorySize"]);
-                        freeBytes = Convert.ToDouble(os["FreePhysicalMemory"]);
+                        visibleTotalKB = Convert.ToDouble(os["TotalVisibleMemorySize"]);
+                        freeKB = Convert.ToDouble(os["FreePhysicalMemory"]);
                     }
                 }
 
                 // Win32_OperatingSystem reports kilobytes, so two divisions by 1024 give GB. Used
                 // memory is visible total minus free. The total shown comes instead from the
                 // installed module capacities, in bytes.
-                double usedGB = (totalBytes - freeBytes) / 1024.0 / 1024.0;
+                double usedGB = (visibleTotalKB - freeKB) / 1024.0 / 1024.0;
                 double totalGB = physicalTotalBytes / 1024.0 / 1024.0 / 1024.0;
 
                 AddInfo("Memory Type", ramTypeStr);
