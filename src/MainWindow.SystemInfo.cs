@@ -103,7 +103,7 @@ namespace CpuTool
                     if (cpu["MaxClockSpeed"] != null)
                     {
                         int mhz = Convert.ToInt32(cpu["MaxClockSpeed"]);
-                        AddInfo("Base Clock Speed", $"{Convert.ToInt32(cpu["MaxClockSpeed"])} MHz");
+                        AddInfo("Base Clock Speed", $"{mhz} MHz");
                     }
                 }
             }
