@@ -876,11 +876,11 @@ namespace CpuTool
                             .Replace(" ", "")
                             .ToLower();
 
-                        string? matchingInstance = category.GetInstanceNames().FirstOrDefault(x =>
+                        string? matchingInstance = category.GetInstanceNames().FirstOrDefault(instanceName =>
                         {
-                            string cleanX = x.Replace("(", "").Replace(")", "").Replace("[", "").Replace("]", "")
+                            string cleanInstance = instanceName.Replace("(", "").Replace(")", "").Replace("[", "").Replace("]", "")
                                 .Replace("#", "").Replace("_", "").Replace("-", "").Replace(" ", "").ToLower();
-                            return cleanX.Contains(cleanNic) || cleanNic.Contains(cleanX);
+                            return cleanInstance.Contains(cleanNic) || cleanNic.Contains(cleanInstance);
                         });
 
                         if (!string.IsNullOrWhiteSpace(matchingInstance))
