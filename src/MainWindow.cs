@@ -114,10 +114,9 @@ public partial class MainWindow : Window
         // them.
         if (kindMatches.Count == 1) return kindMatches[0];
 
-        var byIndex = available.FirstOrDefault(f => f.Index == control.Index)
+        return available.FirstOrDefault(f => f.Index == control.Index)
             ?? kindMatches.FirstOrDefault()
             ?? (available.Count == 1 ? available[0] : null);
-        return byIndex;
     }
 
     private double? ReadBoardFanTemperature(string key)
