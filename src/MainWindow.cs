@@ -373,5 +373,5 @@ public partial class MainWindow : Window
     /// <summary>
     /// A resource reference follows later changes to the resource, unlike a value read once.
     /// </summary>
-    private static void DynamicResource(FrameworkElement e, DependencyProperty p, string key) { e.SetResourceReference(p, key); }
+    private static void DynamicResource(FrameworkElement element, DependencyProperty property, string key) { element.SetResourceReference(property, key); }
 }
