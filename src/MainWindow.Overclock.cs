@@ -21,7 +21,7 @@ namespace CpuTool
     public partial class MainWindow : Window
     {
 
-        private void ConfigureStoragePerformanceCounters(MainWindow.StorageUiBinding binding, int physicalDiskIndex)
+        private void ConfigureStoragePerformanceCounters(StorageUiBinding binding, int physicalDiskIndex)
         {
             try
             {
@@ -839,13 +839,13 @@ namespace CpuTool
             }
         }
 
-        private void SetSidePanel(MainWindow.SidePanelMode mode)
+        private void SetSidePanel(SidePanelMode mode)
         {
             // Selecting the panel that is already open closes all panels, so the same button
             // toggles its panel.
             if (activeSidePanel == mode)
             {
-                mode = MainWindow.SidePanelMode.None;
+                mode = SidePanelMode.None;
             }
 
             activeSidePanel = mode;
