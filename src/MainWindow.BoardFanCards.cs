@@ -435,13 +435,13 @@ namespace CpuTool
                 // Slider moves only write to the hardware in manual mode. Programmatic updates
                 // under Suppress are ignored.
                 if(ch.Suppress || ch.Auto.IsChecked==true) return;
-                int p=(int)Math.Round(Math.Clamp(e.NewValue,0,100));
+                int percent=(int)Math.Round(Math.Clamp(e.NewValue,0,100));
                 ch.Suppress=true;
                 // Mirrors the value into the text box under Suppress so it doesn't feed back into
                 // another write.
-                ch.ManualInput.Text=p.ToString();
+                ch.ManualInput.Text=percent.ToString();
                 ch.Suppress=false;
-                if(!SetBoardFan(ch,ClampFanPWM(p)))
+                if(!SetBoardFan(ch,ClampFanPWM(percent)))
                 {
                     ch.Suppress=true;
                     ch.Auto.IsChecked=true;
@@ -455,15 +455,15 @@ namespace CpuTool
             {
                 if(e.Key!=Key.Enter) return;
                 // Text that isn't a number is ignored and leaves the last applied value in place.
-                if(!int.TryParse(ch.ManualInput.Text,out int p)) return;
-                p=ClampFanPWM(p);
+                if(!int.TryParse(ch.ManualInput.Text,out int percent)) return;
+                percent=ClampFanPWM(percent);
                 ch.Suppress=true;
                 // The slider is synced under Suppress, so only the explicit SetBoardFan below
                 // writes the value once. Unlike the slider path, a failed write here does not
                 // revert to automatic.
-                ch.Slider.Value=Math.Clamp(p,0,100);
+                ch.Slider.Value=Math.Clamp(percent,0,100);
                 ch.Suppress=false;
-                SetBoardFan(ch,p);
+                SetBoardFan(ch,percent);
             };
 
             ch.Curve.Checked+=(s,e)=>CurveChanged(ch);
@@ -668,8 +668,8 @@ namespace CpuTool
                     // Dividing by the gap between two temperatures assumes neighbouring Temps
                     // differ; equal neighbours would make this zero over zero for a temperature
                     // equal to both.
-                    float p=(temp-ch.Temps[i])/(ch.Temps[i+1]-ch.Temps[i]);
-                    return ch.Speeds[i]+p*(ch.Speeds[i+1]-ch.Speeds[i]);
+                    float fraction=(temp-ch.Temps[i])/(ch.Temps[i+1]-ch.Temps[i]);
+                    return ch.Speeds[i]+fraction*(ch.Speeds[i+1]-ch.Speeds[i]);
                 }
             }
             // Reached only when no segment matched, for instance if Temps are not ascending or
