@@ -295,7 +295,7 @@ namespace CpuTool
 
             if (sensor.SensorType == SensorType.Load)
             {
-                bool isMainGpuControlLoad =
+                bool isMainGpuLoad =
                     name == "d3d 3d" ||
                     name == "gpu core" ||
                     name == "gpu" ||
@@ -317,7 +317,7 @@ namespace CpuTool
                 // other names fill it only while gpuLoadValue is still negative, so that field is
                 // expected to be reset to a negative value before each pass, and "gpu core" wins
                 // whichever order the sensors arrive in.
-                if (isMainGpuControlLoad && !isSubEngineLoad)
+                if (isMainGpuLoad && !isSubEngineLoad)
                 {
                     if (name == "gpu core")
                     {
