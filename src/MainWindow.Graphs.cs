@@ -175,12 +175,12 @@ namespace CpuTool
             }
             else
             {
-                double anyTemp = GetBestCpuTemperatureForGraph();
+                double bestCpuTemp = GetBestCpuTemperatureForGraph();
                 // Temperature is drawn on the same 0..100 scale as a percentage, so 100°C or more
                 // shows a full arc. The label shows the unclamped reading.
-                DrawRadialGauge(CpuFanGaugeCanvas, Math.Clamp(anyTemp, 0, 100),
-                    anyTemp > 0 ? $"{anyTemp:0}°C" : "N/A", "CPU TEMP",
-                    GetTemperatureBrush(anyTemp));
+                DrawRadialGauge(CpuFanGaugeCanvas, Math.Clamp(bestCpuTemp, 0, 100),
+                    bestCpuTemp > 0 ? $"{bestCpuTemp:0}°C" : "N/A", "CPU TEMP",
+                    GetTemperatureBrush(bestCpuTemp));
             }
 
             // The secondary card tries sources in order: pump if its sensor was found, then CPU
@@ -296,10 +296,10 @@ private string GetBoardFanDashboardMode(string kind)
 {
     // Only the first channel whose kind matches is used. A null result means there is no card for
     // this kind, and the gauge then shows no status line.
-    var ch = _boardFanChannels.FirstOrDefault(c => BoardFanKind(c.Control.Name) == kind);
-    if (ch == null) return null;          // no card for this fan kind
+    var channel = _boardFanChannels.FirstOrDefault(c => BoardFanKind(c.Control.Name) == kind);
+    if (channel == null) return null;          // no card for this fan kind
     // A checkbox that is unchecked or in the indeterminate (null) state both count as MANUAL.
-    return ch.Auto.IsChecked == true ? "AUTO" : "MANUAL";
+    return channel.Auto.IsChecked == true ? "AUTO" : "MANUAL";
 }
 
 private Brush GetFanDashboardModeBrush(string mode)
