@@ -417,7 +417,7 @@ private Brush GetFanDashboardModeBrush(string mode)
             // 100%.
             for (int i = 0; i <= 6; i++)
             {
-                double tickAngle = (135 + (45 * i)) * Math.PI / 180.0;
+                double tickAngle = (gaugeStartAngle + (45 * i)) * Math.PI / 180.0;
 
                 double outer = radius + 2;
                 double inner = radius - 5;
