@@ -71,13 +71,12 @@ namespace CpuTool
 
         private void GraphTimer_Tick(object sender, EventArgs e)
         {
-            double cpuUsage = cpuSensorLoad;
             double cpuTemp = GetBestCpuTemperatureForGraph();
 
             // Exponential smoothing: 55% weight on the new sample, 45% on the previous value.
-            // Example: previous 20, new 80 gives 20*0.45 + 80*0.55 = 53. The float casts mean the
-            // usage field is a float, so the blended value is rounded to float precision.
-            smoothedCpuUsage = smoothedCpuUsage * 0.45f + (float)cpuUsage * 0.55f;
+            // Example: previous 20, new 80 gives 20*0.45 + 80*0.55 = 53. The usage fields are
+            // floats, so the blended value is rounded to float precision.
+            smoothedCpuUsage = smoothedCpuUsage * 0.45f + cpuSensorLoad * 0.55f;
 
             // Zero or negative temperature readings are treated as "no reading" and skipped, so
             // the smoothed value holds its last good value instead of dipping toward zero.
