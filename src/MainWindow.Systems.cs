@@ -435,15 +435,15 @@ namespace CpuTool
         private void LoadSavedFanControlStateToUi()
         {
             // Saved values are clamped because the state file may hold values outside 0..100.
-            var savedCurveSpeed =
+            var savedManualSpeed =
                 Math.Clamp(
                     _fanControlState.ManualSpeedPercent,
                     0,
                     100);
 
-            FanSpeedSlider.Value = savedCurveSpeed;
+            FanSpeedSlider.Value = savedManualSpeed;
             FanSpeedInputTextBox.Text =
-                savedCurveSpeed.ToString();
+                savedManualSpeed.ToString();
 
             // Saved curve speeds are used only when their count matches the current curve.
             // Otherwise the existing curve values stay, and each used value is clamped to 0..100.
@@ -473,7 +473,7 @@ namespace CpuTool
 
                     FanAutoCheckBox.IsChecked = false;
                     FanCurveCheckBox.IsChecked = true;
-                    FanSpeedValueText.Text = $"{savedCurveSpeed}%";
+                    FanSpeedValueText.Text = $"{savedManualSpeed}%";
                     break;
 
                 case "Manual":
@@ -481,7 +481,7 @@ namespace CpuTool
 
                     FanAutoCheckBox.IsChecked = false;
                     FanCurveCheckBox.IsChecked = false;
-                    FanSpeedValueText.Text = $"{savedCurveSpeed}%";
+                    FanSpeedValueText.Text = $"{savedManualSpeed}%";
                     break;
 
                 default:
