@@ -26,8 +26,7 @@ namespace CpuTool
             if (!temp.HasValue)
                 return;
 
-            var currentTemp = (float)temp.Value;
-            var speed = BoardCurveSpeed(ch, currentTemp);
+            var speed = BoardCurveSpeed(ch, (float)temp.Value);
             // Speed text changes only if setting the speed does not throw. Failures are ignored so
             // one bad channel does not stop the timer loop.
             try
