@@ -426,12 +426,12 @@ public partial class MainWindow : Window
 
             gpu.Update();
 
-            foreach (var s in EnumerateSensorsRecursive(gpu))
+            foreach (var sensor in EnumerateSensorsRecursive(gpu))
             {
-                if (!s.Value.HasValue)
+                if (!sensor.Value.HasValue)
                     continue;
 
-                var name = s.Name.ToLowerInvariant();
+                var name = sensor.Name.ToLowerInvariant();
 
                 // The first sensor whose name matches any phrase wins, in enumeration order.
                 if (name.Contains("memory used") ||
@@ -440,11 +440,11 @@ public partial class MainWindow : Window
                     name.Contains("frame buffer used") ||
                     name.Contains("vram used"))
                 {
-                    double value = s.Value.Value;
+                    double value = sensor.Value.Value;
 
                     // SmallData is in MB and becomes GB. Other values above 128 are also taken as
                     // MB, so 8192 shows as "8 GB", while 6.5 stays "6.5 GB".
-                    if (s.SensorType == LibreHardwareMonitor.Hardware.SensorType.SmallData)
+                    if (sensor.SensorType == LibreHardwareMonitor.Hardware.SensorType.SmallData)
                         value = value / 1024.0;
                     else if (value > 128)
                         value = value / 1024.0;
