@@ -819,10 +819,10 @@ public partial class MainWindow : Window
         // counted as throttling.
         double clockRatio = currentCpuClock / maxCpuClock;
 
-        bool tempThrottle = maxTemp >= 95 && clockRatio < 0.80;
-        bool clockThrottle = maxTemp >= 100 && clockRatio < 0.90;
+        bool hotThrottle = maxTemp >= 95 && clockRatio < 0.80;
+        bool veryHotThrottle = maxTemp >= 100 && clockRatio < 0.90;
 
-        return tempThrottle || clockThrottle;
+        return hotThrottle || veryHotThrottle;
     }
 
     private void CloseSidePanelButton_Click(object sender, RoutedEventArgs e)
