@@ -881,7 +881,7 @@ public partial class MainWindow : Window
         if (!infoValues!.ContainsKey(name))
             return gpuInfoMax[name];
 
-        var (label, valueBox) = infoValues[name];
+        var (_, valueBox) = infoValues[name];
 
         string suffix = "";
         // The first matching word decides the unit, so a name with both "Load" and "Temp" gets "
