@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         // is not considered.
         if (!totalLoad.HasValue)
         {
-            var coreLoad = sensors
+            var coreLoads = sensors
                 .Where(sensor => sensor.SensorType == LibreHardwareMonitor.Hardware.SensorType.Load)
                 .Where(HasUsableSensorValue)
                 .Where(sensor => SensorName(sensor).Contains("core"))
@@ -258,9 +258,9 @@ public partial class MainWindow : Window
                 .ToArray();
 
             // With no core load either, totalLoad stays null rather than 0.
-            if (coreLoad.Length > 0)
+            if (coreLoads.Length > 0)
             {
-                totalLoad = coreLoad.Average();
+                totalLoad = coreLoads.Average();
             }
         }
 
