@@ -245,13 +245,11 @@ namespace CpuTool
         /// </summary>
         private ImageBrush HdtImageBrush(string themeName, string fileName, double opacity = 1.0)
         {
-            var image = new ImageBrush(new BitmapImage(new Uri($"pack://siteoforigin:,,,/Assets/Themes/{themeName}/{fileName}", UriKind.Absolute)))
+            return new ImageBrush(new BitmapImage(new Uri($"pack://siteoforigin:,,,/Assets/Themes/{themeName}/{fileName}", UriKind.Absolute)))
             {
                 Stretch = Stretch.Fill,
                 Opacity = opacity
             };
-
-            return image;
         }
 
         private SolidColorBrush HdtSolid(string hex) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
