@@ -191,7 +191,7 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
             {
                 // The temperature field is bits 21-31 in eighths of a degree. For example, a field
                 // of 400 gives 50.0 °C.
-                float pciTemperature = (float)((pciValue >> 21) & 0x7FF) / 8.0f;
+                float pciTemperature = ((pciValue >> 21) & 0x7FF) / 8.0f;
                 // A raw value of zero is treated as no reading, so it falls through to the module
                 // path.
                 if (pciValue != 0 && IsReasonableTemperature(pciTemperature))
