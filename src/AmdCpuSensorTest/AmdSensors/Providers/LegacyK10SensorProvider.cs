@@ -812,77 +812,77 @@ namespace AmdCpuSensorTest.AmdSensors.Providers
                     uint didEncoding =
                         cofVidEax & 0x0F;
 
-                    double didMultiplier;
+                    double divisor;
 
                     switch (didEncoding)
                     {
                         case 0:
-                            didMultiplier = 1.0;
+                            divisor = 1.0;
                             break;
 
                         case 1:
-                            didMultiplier = 1.5;
+                            divisor = 1.5;
                             break;
 
                         case 2:
-                            didMultiplier = 2.0;
+                            divisor = 2.0;
                             break;
 
                         case 3:
-                            didMultiplier = 3.0;
+                            divisor = 3.0;
                             break;
 
                         case 4:
-                            didMultiplier = 4.0;
+                            divisor = 4.0;
                             break;
 
                         case 5:
-                            didMultiplier = 6.0;
+                            divisor = 6.0;
                             break;
 
                         case 6:
-                            didMultiplier = 8.0;
+                            divisor = 8.0;
                             break;
 
                         case 7:
-                            didMultiplier = 12.0;
+                            divisor = 12.0;
                             break;
 
                         case 8:
-                            didMultiplier = 16.0;
+                            divisor = 16.0;
                             break;
 
                         default:
-                            didMultiplier = 1.0;
+                            divisor = 1.0;
                             break;
                     }
 
                     return
-                        (fid + 0x10) / didMultiplier;
+                        (fid + 0x10) / divisor;
                 }
 
                 // On Family 14h, the misc control register is read on every call, and 0 is
                 // returned without the module. For example, a register field of 16 gives 32, and
-                // integer FID 3 with fraction 0 gives 32 / 4 = 8.
+                // integer divisor 3 with fraction 0 gives 32 / 4 = 8.
                 case 0x14:
                 {
-                    uint fidInteger =
+                    uint divisorInteger =
                         (cofVidEax >> 4) & 0x1F;
 
-                    uint fidFraction =
+                    uint divisorFraction =
                         cofVidEax & 0x0F;
 
                     if (_pawnModule == null)
                         return 0.0;
 
-                    uint did =
+                    uint frequencyId =
                         (_pawnModule.ReadMiscCtl(
                             0,
                             CLOCK_POWER_TIMING_CONTROL_0_REGISTER) & 0x1F) + 0x10u;
 
                     return
-                        did /
-                        (fidInteger + fidFraction * 0.25 + 1.0);
+                        frequencyId /
+                        (divisorInteger + divisorFraction * 0.25 + 1.0);
                 }
 
                 default:
