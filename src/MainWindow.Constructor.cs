@@ -631,8 +631,8 @@ private DateTime detected3DProcessSince = DateTime.MinValue;
         private readonly List<double> gpuTempHistory = new List<double>();
 
 
-        private string networkAdapterName = "";
-        private string networkMac = "";
+        private string networkAdapterNames = "";
+        private string networkMacs = "";
         private string networkDownload = "0 B/s";
         private string networkUpload = "0 B/s";
 

@@ -696,8 +696,8 @@ namespace CpuTool
 
             // The adapter names and MACs were joined with newlines when network monitoring was set
             // up. The "N/A" fallback produces one row titled "Adapter".
-            string[] nicNames = networkAdapterName.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            string[] nicMacs = networkMac.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] nicNames = networkAdapterNames.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] nicMacs = networkMacs.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             for (int i = 0; i < nicNames.Length; i++)
             {
@@ -904,13 +904,13 @@ namespace CpuTool
                     }
                 }
 
-                networkAdapterName = nicNames.Count > 0 ? string.Join("\n", nicNames) : "N/A";
-                networkMac = nicMacs.Count > 0 ? string.Join("\n", nicMacs) : "N/A";
+                networkAdapterNames = nicNames.Count > 0 ? string.Join("\n", nicNames) : "N/A";
+                networkMacs = nicMacs.Count > 0 ? string.Join("\n", nicMacs) : "N/A";
             }
             catch
             {
-                networkAdapterName = "N/A";
-                networkMac = "N/A";
+                networkAdapterNames = "N/A";
+                networkMacs = "N/A";
             }
         }
 
